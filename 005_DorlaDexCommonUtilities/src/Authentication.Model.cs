@@ -21,7 +21,7 @@ namespace DorlaDex.Common.Utilities
     public enum AuthenticatorTransport
     {
         None = 0,
-        Usb = 1 << 0,
+        UsbCtap = 1 << 0,
         Nfc = 1 << 1,
         Ble = 1 << 2,
     }
