@@ -6,7 +6,7 @@
 namespace SerenityCompanionService;
 
 /// <summary>Application-wide names, endpoint paths and settings keys.</summary>
-internal static class Constants
+internal static partial class Constants
 {
     public static string Name = "";
 

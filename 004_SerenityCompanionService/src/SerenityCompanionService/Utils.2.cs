@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace SerenityCompanionService
 
 {
-    public static class Utils
+    public static partial class Utils
     {
         /// <summary>
         /// Returns null when no certificate has this subject, so the caller must handle a missing

@@ -8,7 +8,7 @@ using Microsoft.Win32;
 
 namespace SerenityCompanionService;
 
-public static class Utils
+public static partial class Utils
 {
     internal const string ThumbprintRegPath = "SOFTWARE\\Torsarex\\Torsarex Companion Cert";
     public const string ThumbprintRegName = "CertThumbprint";

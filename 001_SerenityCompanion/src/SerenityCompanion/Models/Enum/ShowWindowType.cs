@@ -1,5 +1,5 @@
 /*
- * Names three window kinds. Main is 0, the value an unset field takes.
+ * Names four window kinds. Main is 0, the value an unset field takes.
  */
 namespace SerenityCompanion.Models.Enum
 {
@@ -8,5 +8,6 @@ namespace SerenityCompanion.Models.Enum
         Main,
         About,
         Settings,
+        CredentialManager,
     }
 }

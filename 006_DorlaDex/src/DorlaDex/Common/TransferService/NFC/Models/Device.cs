@@ -324,7 +324,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         /// </summary>
         private void OnStatusChanged(object sender, StatusChangeEventArgs e)
         {
-            NFCReaderStateType readerState = e.NewState;
+            NFCReaderStateType readerState = (NFCReaderStateType)e.NewState;
             // Stored as an int so the volatile field can hold -1 for "no state reported yet".
             lastReaderState = (int)readerState;
 
