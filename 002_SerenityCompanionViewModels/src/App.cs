@@ -41,7 +41,7 @@ namespace SerenityCompanion
             var container = new Container();
             container.RegisterInstance<DorlaDex.Common.Utilities.ILogger>(logger);
             container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            container.RegisterInstance<ITransferService>(new SerenityCompanionTransferService(logger, Endpoints.SerenityCompanionBaseUri));
+            container.RegisterInstance<ITransferService>(new SerenityCompanionTransferService(logger));
 
             var eventAggregator = container.Resolve<IEventAggregator>();
             // The window subscribes before the view model's first status check publishes.

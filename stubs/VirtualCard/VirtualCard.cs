@@ -144,9 +144,13 @@ namespace Card
 
         private byte[] Control(byte code)
         {
-            //  Power off, power on and reset all leave no applet selected.
+            //  vpcd asks for the ATR to see whether the card is still there; power off, power on
+            //  and reset leave no applet selected.
+            if (code == 4)
+                return Atr;
+
             selected = false;
-            return code == 4 ? Atr : null;
+            return null;
         }
 
         private byte[] Command(byte[] apdu)

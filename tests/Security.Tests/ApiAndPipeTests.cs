@@ -2,11 +2,15 @@
  * Tests of the local API and the device pipe through the program's own host
  * (WebApplicationFactory<Program>): the routes with the tray's JSON (Newtonsoft, as HttpUtils
  * writes and reads it), the request pipeline (private-network preflight, CORS, the caller audit),
- * and the pipe server on its own pipe.
+ * and the pipe server on its own pipe, with the virtual card on the vpcd reader.
  */
 using System.IO.Pipes;
+using System.Security.Cryptography;
 using System.Text;
+using Card;
 using DorlaDex.Common.TransferService.Core.Enum;
+using DorlaDex.Common.TransferService.Core.Models;
+using DorlaDex.Common.TransferService.SerenityCompanion;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -19,30 +23,33 @@ namespace Security.Tests
 {
     public sealed class ApiAndPipeTests : IDisposable
     {
+        private const string Reader = "Virtual PCD 00 00";
+
         private readonly WebApplicationFactory<Program> factory = new();
         private readonly HttpClient client;
+        private VirtualCard card;
 
         public ApiAndPipeTests()
         {
             client = factory.CreateClient();
         }
 
-        public void Dispose() => factory.Dispose();
+        public void Dispose()
+        {
+            card?.Dispose();
+            factory.Dispose();
+        }
 
         private ISerenityCompanionService Service => factory.Services.GetRequiredService<ISerenityCompanionService>();
 
         private async Task<T> Post<T>(string action, object request)
         {
-            var message = new HttpRequestMessage(HttpMethod.Post, $"serenity/{action}")
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json"),
-            };
-            var response = await client.SendAsync(message);
+            var response = await client.PostAsync($"serenity/{action}", new StringContent(JsonConvert.SerializeObject(request), Encoding.UTF8, "application/json"));
             Assert.True(response.IsSuccessStatusCode, $"{action}: {response.StatusCode}");
             return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
         }
 
-        private async Task<NamedPipeClientStream> OpenPipe()
+        private static async Task<NamedPipeClientStream> OpenPipe()
         {
             var pipe = new NamedPipeClientStream(".", DevicePipeProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             await pipe.ConnectAsync(5000);
@@ -56,6 +63,39 @@ namespace Security.Tests
             return JsonConvert.DeserializeObject<DevicePipeReply>(DevicePipeProtocol.FromBytes(await DevicePipeProtocol.ReadFrameAsync(pipe, default)));
         }
 
+        private static async Task<T> Call<T>(Stream pipe, string action, object body)
+        {
+            DevicePipeReply reply = await Call(pipe, action, body);
+            Assert.True(reply.ok, reply.error);
+            return JsonConvert.DeserializeObject<T>(reply.body);
+        }
+
+        private static async Task<bool> Until(Func<Task<bool>> condition)
+        {
+            for (DateTime end = DateTime.UtcNow.AddSeconds(15); !await condition(); await Task.Delay(100))
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The contactless reader live, scanned through the API, with the card on it.
+        /// </summary>
+        private async Task<ulong> CardOnReader()
+        {
+            await Post<SetCommsModeReply>("SetCommsMode", new SetCommsModeRequest { commsMode = CommsMode.ContactlessReader });
+            Assert.True((await Post<ScanReply>("StartScanning", new ScanRequest())).Success);
+            DeviceInfo reader = null;
+            Assert.True(await Until(async () => (reader = (await Post<AvailableDevicesReply>("GetAvailableDevices", new AvailableDevicesRequest())).AvailableDevices.FirstOrDefault(d => d.Name == Reader)) != null));
+            card = new VirtualCard(new CardData { WindowsPassword = "win-pass" });
+            await card.ConnectAsync();
+            return reader.Address;
+        }
+
         [Fact]
         public async Task PingAnswersEveryFieldFromTheServiceAfterSetCommsMode()
         {
@@ -64,15 +104,10 @@ namespace Security.Tests
 
             Assert.Equal(CommsMode.ContactlessReader, set.commsMode);
             Assert.True(ping.Success);
-            Assert.Equal(CommsType.VGS, ping.commsType);
-            Assert.Equal(Service.GetPreferredCommsMode(), ping.preferredCommsMode);
-            Assert.False(string.IsNullOrEmpty(ping.name));
-            Assert.False(string.IsNullOrEmpty(ping.version));
-            Assert.True(ping.pauseSupported);
-            Assert.True(ping.nfcSupported);
-            Assert.Equal(Service.GetVgsHost(), ping.vgsHost);
-            Assert.Equal(Service.GetVgsHostName(), ping.vgsHostName);
-            Assert.Equal(Service.GetVgsHostSwitchable(), ping.vgsHostSwitchable);
+            Assert.Equal((CommsType.VGS, CommsMode.ContactlessReader), (ping.commsType, ping.preferredCommsMode));
+            Assert.Equal(("Torsarex Companion", Common.BuildInfo.AssemblyVersion), (ping.name, ping.version));
+            Assert.True(ping.pauseSupported && ping.nfcSupported);
+            Assert.Equal((Service.GetVgsHost(), Service.GetVgsHostName(), Service.GetVgsHostSwitchable()), (ping.vgsHost, ping.vgsHostName, ping.vgsHostSwitchable));
         }
 
         [Fact]
@@ -82,8 +117,32 @@ namespace Security.Tests
             var activity = await Post<ReportUserActivityReply>("ReportUserActivity", new ReportUserActivityRequest { idleSeconds = 1.5 });
 
             Assert.False(host.Success);
-            Assert.False(string.IsNullOrEmpty(host.message));
+            Assert.Contains("Unknown host", host.message);
             Assert.True(activity.Success);
+        }
+
+        [Fact]
+        public async Task DeviceJobsGoThroughTheirRoutes()
+        {
+            ulong address = await CardOnReader();
+
+            Assert.True((await Post<ConnectReply>("ConnectToDevice", new ConnectRequest { deviceAddress = address, readerName = Reader, sendDiscoveryMessage = true })).Connected);
+            Assert.True(await Until(async () => (await Post<DeviceInfoReply>("GetDeviceInfo", new DeviceInfoRequest { deviceAddress = address })).TransactionAckStatus >= 0));
+            Assert.Contains((await Post<GetConnectedDevicesReply>("GetConnectedDevices", new GetConnectedDevicesRequest())).devices, d => d.Address == address && d.Connected);
+
+            var packet = (await Post<GetPacketReply>("GetPacket", new GetPacketRequest { endpointType = DeviceEndpointType.UserDevice, buffer = SerenityMessage.CreateSetTime(), validCRC = true })).packet;
+            Assert.True((await Post<SendCommandReply>("SendCommand", new SendCommandRequest { deviceAddress = address, packet = packet })).Success);
+            Assert.True(await Until(async () => (await Post<CheckPacketsReply>("CheckPackets", new CheckPacketsRequest { deviceAddress = address })).packets
+                .Any(p => MessageBaseHelper.UnpackMessage<MessageBase>(p.payload)?.MessageType == SerenityMessageType.SetTime)));
+
+            using RSA rsa = RSA.Create(2048);
+            var windows = await Post<GetWindowsCredentialsReply>("GetWindowsCredentials", new GetWindowsCredentialsRequest { deviceAddress = address, publicKey = rsa.ExportParameters(false).Modulus, userName = "U" });
+            Assert.Equal("win-pass", Encoding.UTF8.GetString(rsa.Decrypt(windows.EncryptedPassword, RSAEncryptionPadding.OaepSHA256)));
+
+            Assert.True((await Post<DisconnectReply>("DisconnectDevice", new DisconnectRequest { deviceAddress = address })).Success);
+            Assert.False(Service.IsConnected(address));
+            Assert.True((await Post<ScanReply>("StopScanning", new ScanRequest())).Success);
+            Assert.False(Service.IsScanning());
         }
 
         [Fact]
@@ -111,6 +170,7 @@ namespace Security.Tests
         [Fact]
         public async Task AuditLogsAFirstSightingOnceAndACredentialActionEveryTime()
         {
+            // The audit writes through Program's own logger, whose console sink is caught here.
             var output = new StringWriter();
             var console = Console.Out;
             Console.SetOut(output);
@@ -132,18 +192,10 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task PipeAnswersPingScansThroughTheSharedScanAndRefusesUnknownActionsAndBadBodies()
+        public async Task PipeAnswersPingAndRefusesUnknownActionsBadBodiesAndOversizedFrames()
         {
             using var pipe = await OpenPipe();
-
-            var ping = await Call(pipe, DevicePipeProtocol.ActionPing, new PingRequest());
-            Assert.True(ping.ok);
-            Assert.True(JsonConvert.DeserializeObject<PingResponse>(ping.body).Success);
-
-            Assert.True((await Call(pipe, DevicePipeProtocol.ActionStartScanning, new ScanRequest())).ok);
-            Assert.True(Service.IsScanning());
-            Assert.True((await Call(pipe, DevicePipeProtocol.ActionStopScanning, new ScanRequest())).ok);
-            Assert.False(Service.IsScanning());
+            Assert.True((await Call<PingResponse>(pipe, DevicePipeProtocol.ActionPing, new PingRequest())).Success);
 
             var unknown = await Call(pipe, "nosuchaction", new PingRequest());
             var badBody = await Call(pipe, DevicePipeProtocol.ActionIsConnected, "{not json");
@@ -151,19 +203,47 @@ namespace Security.Tests
             Assert.Contains("nosuchaction", unknown.error);
             Assert.False(badBody.ok);
             Assert.False(string.IsNullOrEmpty(badBody.error));
+
+            using (var oversized = await OpenPipe())
+            {
+                await oversized.WriteAsync(BitConverter.GetBytes(DevicePipeProtocol.MaxFrameBytes + 1));
+                Assert.Null(await DevicePipeProtocol.ReadFrameAsync(oversized, default));
+            }
+            Assert.True((await Call(pipe, DevicePipeProtocol.ActionPing, new PingRequest())).ok);
         }
 
         [Fact]
-        public async Task PipeClosesAConnectionWhoseFramePassesTheLimitAndServesTheNext()
+        public async Task PipeScansAreSharedByConnectionsAndEndWithThem()
         {
-            using (var pipe = await OpenPipe())
-            {
-                await pipe.WriteAsync(BitConverter.GetBytes(DevicePipeProtocol.MaxFrameBytes + 1));
-                Assert.Null(await DevicePipeProtocol.ReadFrameAsync(pipe, default));
-            }
+            Service.SetCommsMode(new SetCommsModeRequest { commsMode = CommsMode.ContactlessReader });
+            using var first = await OpenPipe();
+            var second = await OpenPipe();
 
-            using var next = await OpenPipe();
-            Assert.True((await Call(next, DevicePipeProtocol.ActionPing, new PingRequest())).ok);
+            Assert.True((await Call<ScanReply>(first, DevicePipeProtocol.ActionStartScanning, new ScanRequest())).Success);
+            Assert.True((await Call<ScanReply>(second, DevicePipeProtocol.ActionStartScanning, new ScanRequest())).Success);
+            await Call<ScanReply>(first, DevicePipeProtocol.ActionStopScanning, new ScanRequest());
+            Assert.True((await Call<IsScanningReply>(first, DevicePipeProtocol.ActionIsScanning, new IsScanningRequest())).isScanning);
+
+            second.Dispose();
+            Assert.True(await Until(() => Task.FromResult(!Service.IsScanning())));
+        }
+
+        [Fact]
+        public async Task APipeConnectionClaimsTheDeviceItConnectsUntilItCloses()
+        {
+            ulong address = await CardOnReader();
+            var first = await OpenPipe();
+            using var second = await OpenPipe();
+            var send = new SendCommandRequest { deviceAddress = address, packet = Service.GetPacket(DeviceEndpointType.UserDevice, SerenityMessage.CreateSetTime()).packet };
+
+            Assert.True((await Call<ConnectReply>(first, DevicePipeProtocol.ActionConnectToDevice, new ConnectRequest { deviceAddress = address, readerName = Reader })).Connected);
+            Assert.StartsWith("pipe:", Service.GetSerenityCompanionDeviceInfo(address).DeviceOwner);
+            Assert.True((await Call<SendCommandReply>(first, DevicePipeProtocol.ActionSendCommand, send)).Success);
+            Assert.False((await Call<SendCommandReply>(second, DevicePipeProtocol.ActionSendCommand, send)).Success);
+
+            first.Dispose();
+            Assert.True(await Until(() => Task.FromResult(Service.GetSerenityCompanionDeviceInfo(address).DeviceOwner == null)));
+            Assert.True((await Call<SendCommandReply>(second, DevicePipeProtocol.ActionSendCommand, send)).Success);
         }
     }
 }

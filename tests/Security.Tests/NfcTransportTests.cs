@@ -19,6 +19,7 @@ namespace Security.Tests
     {
         private const string Reader = "Virtual PCD 00 00";
 
+        private readonly Logger logger = new Logger();
         private readonly NfcTransferService nfc;
         private readonly ConcurrentQueue<NotificationArgs> notifications = new();
         private readonly ConcurrentQueue<PacketReceivedArgs> packets = new();
@@ -26,7 +27,6 @@ namespace Security.Tests
 
         public NfcTransportTests()
         {
-            Logger logger = new Logger();
             logger.Configure();
             nfc = new NfcTransferService(logger, new ServiceConfig());
             nfc.DeviceNotification += notifications.Enqueue;
@@ -189,7 +189,7 @@ namespace Security.Tests
 
         private async Task PlaceCard()
         {
-            card = new VirtualCard(new CardData());
+            card = new VirtualCard(new CardData(), logger);
             await card.ConnectAsync();
         }
 

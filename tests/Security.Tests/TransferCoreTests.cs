@@ -90,7 +90,7 @@ namespace Security.Tests
             var notifications = new List<NotificationArgs>();
             transport.PacketNotification += packets.Add;
             transport.DeviceNotification += notifications.Add;
-            byte[] payload = Encoding.UTF8.GetBytes("{\"MSeq\":1}");
+            byte[] payload = Encoding.UTF8.GetBytes("{\"MSeq\":12}");
             var frames = transport.GetPacket(DeviceEndpointType.VGS, payload).Frames;
 
             transport.Deliver(Data(frames[0], frames[1]));

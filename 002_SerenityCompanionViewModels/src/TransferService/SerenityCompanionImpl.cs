@@ -4,6 +4,7 @@
  * did not answer (HttpUtils logs the failure).
  */
 using System.Threading.Tasks;
+using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.Utilities;
 using SerenityCompanion.Models.Models;
@@ -56,6 +57,8 @@ namespace TransferService.SerenityCompanion
         public Task<ReportUserActivityReply> ReportUserActivity(double idleSeconds, bool sessionLocked) => Post<ReportUserActivityRequest, ReportUserActivityReply>("reportuseractivity", new ReportUserActivityRequest { idleSeconds = idleSeconds, sessionLocked = sessionLocked });
 
         public Task<CheckPacketsReply> CheckPackets(ulong deviceAddress, long lastRequested) => Post<CheckPacketsRequest, CheckPacketsReply>("checkpackets", new CheckPacketsRequest { deviceAddress = deviceAddress, lastRequested = lastRequested });
+
+        public Task<GetPacketReply> GetPacket(DeviceEndpointType endpointType, byte[] buffer) => Post<GetPacketRequest, GetPacketReply>("getpacket", new GetPacketRequest { endpointType = endpointType, buffer = buffer, validCRC = true });
 
         public Task<SendCommandReply> SendCommand(ulong deviceAddress, Packet packet) => Post<SendCommandRequest, SendCommandReply>("sendcommand", new SendCommandRequest { deviceAddress = deviceAddress, packet = packet });
 

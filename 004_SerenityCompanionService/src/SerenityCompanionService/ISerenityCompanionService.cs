@@ -75,8 +75,9 @@ namespace SerenityCompanionService
 
         /// <summary>
         /// Owner defaults to null, so a caller may poll packets without naming an owner.
+        /// Only packets added after lastRequested, the client's newest, are returned.
         /// </summary>
-        Task<CheckPacketsReply> CheckPackets(ulong deviceAddress, string clientEndpoint, string owner = null);
+        Task<CheckPacketsReply> CheckPackets(ulong deviceAddress, string clientEndpoint, string owner = null, long lastRequested = 0);
 
         /// <summary>
         /// Takes a raw buffer, a Packet and the GATT endpoint to target; owner again defaults to

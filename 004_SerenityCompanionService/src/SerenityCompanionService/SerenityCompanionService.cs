@@ -42,6 +42,7 @@ public class SerenityCompanionService : ISerenityCompanionService
     private ITransferService transferService;
     private CommsMode commsMode;
 
+    private bool scanning;
     private bool paused;
     private bool displayUnattended;
     private bool sessionLocked;
@@ -91,6 +92,8 @@ public class SerenityCompanionService : ISerenityCompanionService
     public void Init()
     {
         Logger.Info("Init");
+        Constants.Name = WhiteLabel.Brand.ProductName;
+        Constants.Version = global::Common.BuildInfo.AssemblyVersion;
         foreach (ITransferService service in transferServices)
         {
             service.PacketNotification += OnPacketNotification;
@@ -99,9 +102,15 @@ public class SerenityCompanionService : ISerenityCompanionService
 
         SwitchTransport((CommsMode)RegistryHelper.GetInt(Registry.LocalMachine, Constants.Settings.RegistrySubKey, Constants.Settings.PreferredCommsMode));
 
-        // Logs its own failure (no console display notifications) and then reports nothing.
-        displayStateMonitor = new DisplayStateMonitor(Logger, OnDisplayStateChanged);
-        displayStateMonitor.Start();
+        try
+        {
+            displayStateMonitor = new DisplayStateMonitor(Logger, OnDisplayStateChanged);
+            displayStateMonitor.Start();
+        }
+        catch (Exception ex)
+        {
+            Logger.Error("Display state monitor unavailable, connections will not be dropped for an unattended machine: " + ex.Message);
+        }
 
         try
         {
@@ -476,16 +485,18 @@ public class SerenityCompanionService : ISerenityCompanionService
 
     public bool IsScanning()
     {
-        return transferService.IsScanning();
+        return scanning || transferService.IsScanning();
     }
 
     public void StartScanning(bool clear)
     {
+        scanning = true;
         _ = transferService.StartScanning(clear);
     }
 
     public void StopScanning()
     {
+        scanning = false;
         _ = transferService.StopScanning();
     }
 
@@ -499,7 +510,12 @@ public class SerenityCompanionService : ISerenityCompanionService
         {
             first = scanOwners.Add(owner) && scanOwners.Count == 1;
         }
-        return first ? await transferService.StartScanning(clear) : true;
+        if (!first)
+        {
+            return true;
+        }
+        scanning = true;
+        return await transferService.StartScanning(clear);
     }
 
     /// <summary>
@@ -514,6 +530,7 @@ public class SerenityCompanionService : ISerenityCompanionService
         }
         if (last)
         {
+            scanning = false;
             await transferService.StopScanning();
         }
     }
@@ -854,12 +871,22 @@ public class SerenityCompanionService : ISerenityCompanionService
     private async Task<T> Exchange<T>(ulong deviceAddress, byte[] message, int seconds) where T : MessageBase
     {
         MessageBase sent = MessageBaseHelper.UnpackMessage<MessageBase>(message);
+        if (transferService.GetDeviceFromAddress(deviceAddress) == null)
+        {
+            Logger.Info($"{sent.MessageType}: no device {deviceAddress:X12}");
+            return null;
+        }
         var key = (sent.MessageType, sent.MSeq);
         TaskCompletionSource<byte[]> answer = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         pendingAnswers[key] = answer;
         try
         {
+            sendFailures.TryRemove(deviceAddress, out _);
             await transferService.SendCommand(deviceAddress, transferService.GetPacket(DeviceEndpointType.UserDevice, message));
+            if (sendFailures.TryGetValue(deviceAddress, out NotificationType failure) && !answer.Task.IsCompleted)
+            {
+                throw new InvalidOperationException(failure.ToString());
+            }
             return MessageBaseHelper.UnpackMessage<T>(await answer.Task.WaitAsync(TimeSpan.FromSeconds(seconds)));
         }
         catch (Exception ex)

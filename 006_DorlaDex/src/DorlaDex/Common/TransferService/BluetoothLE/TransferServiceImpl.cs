@@ -24,24 +24,13 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
 {
     public class TransferServiceImpl : TransferServiceBase
     {
-        /// <summary>
-        /// Connected devices by Bluetooth address.
-        /// </summary>
+        // Connected devices, the cards the scan has seen and the connects running, by address.
         private readonly ConcurrentDictionary<ulong, Device> devices = new();
-        /// <summary>
-        /// Cards seen advertising the card service since the last cleared scan.
-        /// </summary>
         private readonly ConcurrentDictionary<ulong, DeviceInfo> availableDevices = new();
         private readonly ConcurrentDictionary<ulong, bool> connectingDevices = new();
 
-        /// <summary>
-        /// Created by the first StartScanning, so nothing of WinRT exists before the transport is
-        /// used.
-        /// </summary>
+        // Created on first use; ResetAdapterStatus drops the adapter so it is read again.
         private BluetoothLEAdvertisementWatcher watcher;
-        /// <summary>
-        /// The default adapter, read once and again after ResetAdapterStatus.
-        /// </summary>
         private BluetoothAdapter adapter;
         private bool showPairedDevices;
         private bool isActive;
@@ -50,9 +39,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
         {
         }
 
-        /// <summary>
-        /// Taking the transport down stops the scan and disconnects every device.
-        /// </summary>
+        // Taking the transport down stops the scan and disconnects every device.
         public override bool IsActive
         {
             get => isActive;
@@ -88,9 +75,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return GetDevice(deviceAddress);
         }
 
-        /// <summary>
-        /// A connected device, else what the scan saw at that address, else the bare address.
-        /// </summary>
+        // A connected device, else what the scan saw at that address, else the bare address.
         public override DeviceInfo GetDeviceInfoFromAddress(ulong deviceAddress)
         {
             var device = GetDevice(deviceAddress);
@@ -100,15 +85,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
                 return availableDevices.TryGetValue(deviceAddress, out DeviceInfo seen) ? seen : new DeviceInfo { Address = deviceAddress, CommsType = GetCommsType() };
             }
 
-            return new DeviceInfo
-            {
-                Id = device.DeviceId,
-                Address = device.DeviceAddress,
-                Name = device.DeviceName,
-                CommsType = GetCommsType(),
-                IsConnected = device.IsConnected(),
-                IsConnectable = true
-            };
+            return new DeviceInfo { Id = device.DeviceId, Address = device.DeviceAddress, Name = device.DeviceName, CommsType = GetCommsType(), IsConnected = device.IsConnected(), IsConnectable = true };
         }
 
         public override async Task<DeviceInfo> GetConnectedDeviceInfo(ulong deviceAddress)
@@ -116,40 +93,28 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return GetDevice(deviceAddress) is null ? null : GetDeviceInfoFromAddress(deviceAddress);
         }
 
-        /// <summary>
-        /// Opens the card at the address with its characteristics. A device already connected is
-        /// kept; one whose link could not be opened is closed again.
-        /// </summary>
+        // Opens the card at the address with its characteristics. A connected device is kept, a
+        // stale one replaced, and one whose link could not be opened is closed again.
         public override async Task<bool> ConnectToDevice(ConnectionSettings connectionSettings)
         {
             ulong address = connectionSettings.deviceAddress;
-            var existing = GetDevice(address);
 
-            if (existing is not null && existing.IsConnected())
+            if (GetDevice(address)?.IsConnected() ?? false)
             {
                 return true;
             }
 
-            if (existing is not null)
-            {
-                DisconnectDevice(address);
-            }
+            DisconnectDevice(address);
 
+            // A second connect to the same card while one runs is refused.
             if (!connectingDevices.TryAdd(address, true))
             {
-                Logger.Info($"Already connecting to {address:X12}");
                 return false;
             }
 
             try
             {
-                string name = connectionSettings.deviceName;
-
-                if (string.IsNullOrEmpty(name) && availableDevices.TryGetValue(address, out DeviceInfo seen))
-                {
-                    name = seen.Name;
-                }
-
+                string name = string.IsNullOrEmpty(connectionSettings.deviceName) ? GetDeviceInfoFromAddress(address).Name : connectionSettings.deviceName;
                 var device = new Device(Logger, address, name);
                 device.DeviceNotification += OnDeviceNotification;
 
@@ -180,9 +145,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return GetDevice(deviceAddress)?.IsConnected() ?? false;
         }
 
-        /// <summary>
-        /// Present while its link is up or while the scan has seen it.
-        /// </summary>
+        // Present while its link is up or once the scan has seen it.
         public override async Task<bool> IsDevicePresent(ulong deviceAddress)
         {
             return (GetDevice(deviceAddress)?.IsConnected() ?? false) || availableDevices.ContainsKey(deviceAddress);
@@ -199,9 +162,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return true;
         }
 
-        /// <summary>
-        /// Writes the frames one by one to the command characteristic, TXDelayMS apart.
-        /// </summary>
+        // Writes the frames one by one to the command characteristic, TXDelayMS apart.
         public override async Task SendCommand(ulong deviceAddress, Packet packet, List<Frame> listFrames)
         {
             var device = GetDevice(deviceAddress);
@@ -244,9 +205,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             await SendCommand(deviceAddress, GattServiceEndpointType.Status, buffer);
         }
 
-        /// <summary>
-        /// The smallest frame any connected link takes; the LE minimum while none is connected.
-        /// </summary>
+        // The smallest frame any connected link takes; the LE minimum while none is connected.
         public override int GetTXMaxFrameSize()
         {
             return devices.Values.Select(x => x.MaxFrameSize).DefaultIfEmpty(Device.DefaultMaxPduSize - 3).Min();
@@ -261,10 +220,8 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
         {
         }
 
-        /// <summary>
-        /// Starts the advertisement watcher, filtered on the card service, creating it the first
-        /// time. With clear the cards seen so far are forgotten.
-        /// </summary>
+        // Starts the advertisement watcher, filtered on the card service, creating it the first
+        // time. With clear the cards seen so far are forgotten.
         public override async Task<bool> StartScanning(bool clear = false)
         {
             if (clear)
@@ -295,9 +252,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             }
         }
 
-        /// <summary>
-        /// A card's advertisement or scan response. The name, when one came, replaces the one kept.
-        /// </summary>
+        // A card's advertisement or scan response; a name, when one came, replaces the one kept.
         private void OnAdvertisementReceived(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
         {
             string name = args.Advertisement.LocalName;
@@ -328,10 +283,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return watcher?.Status == BluetoothLEAdvertisementWatcherStatus.Started;
         }
 
-        /// <summary>
-        /// The cards the scan has seen, with the paired cards when asked for here or through
-        /// ShowPairedDevices.
-        /// </summary>
+        // The cards the scan has seen, with the paired cards when asked here or by ShowPairedDevices.
         public override async Task<List<DeviceInfo>> GetAvailableDevices(bool showPairedDevices)
         {
             var list = GetDeviceWatcherDevices();
@@ -354,10 +306,8 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return availableDevices.Values.ToList();
         }
 
-        /// <summary>
-        /// The paired LE devices whose cached GATT services include the card service. The cache
-        /// is read, so no card is connected to list it.
-        /// </summary>
+        // The paired LE devices whose cached GATT services include the card service. The cache is
+        // read, so no card is connected to list it.
         public override List<DeviceInfo> GetPairedDevices()
         {
             var list = new List<DeviceInfo>();
@@ -377,25 +327,15 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
 
                     var services = device.GetGattServicesForUuidAsync(CardGattService.ServiceUuid, BluetoothCacheMode.Cached).AsTask().GetAwaiter().GetResult();
 
-                    if (services.Services.Count == 0)
+                    if (services.Services.Count != 0)
                     {
-                        continue;
+                        list.Add(new DeviceInfo { Id = info.Id, Address = device.BluetoothAddress, Name = device.Name, CommsType = GetCommsType(), IsConnectable = true });
                     }
 
                     foreach (var service in services.Services)
                     {
                         service.Dispose();
                     }
-
-                    list.Add(new DeviceInfo
-                    {
-                        Id = info.Id,
-                        Address = device.BluetoothAddress,
-                        Name = device.Name,
-                        CommsType = GetCommsType(),
-                        IsConnected = device.ConnectionStatus == BluetoothConnectionStatus.Connected,
-                        IsConnectable = true
-                    });
                 }
             }
             catch (Exception ex)
@@ -406,9 +346,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return list;
         }
 
-        /// <summary>
-        /// Disconnects the card and removes its pairing. True when it is no longer paired.
-        /// </summary>
+        // Disconnects the card and removes its pairing; true when it is no longer paired.
         public override async Task<bool> UnpairDevice(ulong deviceAddress)
         {
             DisconnectDevice(deviceAddress);
@@ -464,9 +402,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             }
         }
 
-        /// <summary>
-        /// Usable: there is an adapter and its radio is on.
-        /// </summary>
+        // Usable: there is an adapter and its radio is on.
         public override async Task<bool> GetAdapterStatus()
         {
             return await GetBluetoothState();
@@ -482,9 +418,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             adapter = null;
         }
 
-        /// <summary>
-        /// The adapter's address as six colon-separated hex bytes, empty without an adapter.
-        /// </summary>
+        // The adapter's address as six colon-separated hex bytes, empty without an adapter.
         public override async Task<string> GetBluetoothAdapterAddress()
         {
             var bluetoothAdapter = await GetAdapter();
@@ -497,9 +431,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             return (await GetRadio())?.State == RadioState.On;
         }
 
-        /// <summary>
-        /// Switches the Bluetooth radio on or off; a refusal is logged.
-        /// </summary>
+        // Switches the Bluetooth radio on or off; a refusal is logged.
         public override async Task ChangeBluetoothState(bool bluetoothState)
         {
             try

@@ -1,10 +1,9 @@
 /*
- * Drives one card over Bluetooth LE on behalf of the BLE transfer service. Connect opens the
- * BluetoothLEDevice by address, finds the card's GATT service and its command, status and
- * notification characteristics, subscribes to the notifications and reads the session's PDU size.
- * Notifications become DeviceDataSent (the frames as they came), a dropped link becomes
- * DeviceDisconnected. SendCommand writes one buffer, with response, to the command or status
- * characteristic. Every WinRT failure is logged and reported as a failed result.
+ * One card over Bluetooth LE. Connect opens the device by address, finds the card's GATT service
+ * with its command, status and notification characteristics, subscribes to the notifications and
+ * keeps the GATT session, whose PDU size sets the frame size. Notifications become DeviceDataSent
+ * (the frames as they came), a dropped link DeviceDisconnected. WinRT failures are logged and
+ * reported as a failed result.
  */
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Devices.Bluetooth;
@@ -17,14 +16,10 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
 {
     public class Device : DeviceBase
     {
-        /// <summary>
-        /// The ATT header of a write or notification takes 3 bytes of a PDU.
-        /// </summary>
-        private const int AttHeaderSize = 3;
-        /// <summary>
-        /// The PDU every LE link supports before a larger one is agreed.
-        /// </summary>
+        // The PDU every LE link supports before a larger one is agreed, and the 3 bytes of it the
+        // ATT header of a write or a notification takes.
         public const int DefaultMaxPduSize = 23;
+        private const int AttHeaderSize = 3;
 
         private BluetoothLEDevice bleDevice;
         private GattDeviceService gattService;
@@ -33,9 +28,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
         private GattCharacteristic statusCharacteristic;
         private GattCharacteristic notificationCharacteristic;
 
-        /// <summary>
-        /// Counts writes still waiting for the card's response.
-        /// </summary>
+        // Writes still waiting for the card's response.
         private int writesInProgress;
 
         private readonly ulong address;
@@ -45,9 +38,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
         public override string DeviceName => name;
         public override ulong DeviceAddress => address;
 
-        /// <summary>
-        /// Largest frame that fits one write or one notification of this link.
-        /// </summary>
+        // The largest frame that fits one write or one notification of this link.
         public int MaxFrameSize => (gattSession?.MaxPduSize ?? DefaultMaxPduSize) - AttHeaderSize;
 
         public Device(ILogger Logger, ulong deviceAddress, string deviceName) : base(Logger)
@@ -56,10 +47,8 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
             name = deviceName;
         }
 
-        /// <summary>
-        /// Opens the link and the card's characteristics. False when the card, its service or one
-        /// of its characteristics is not found or the notification subscription is refused.
-        /// </summary>
+        // False when the card, its service or a characteristic is not found, or the card refuses
+        // the notification subscription.
         public async Task<bool> Connect()
         {
             try
@@ -101,6 +90,9 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
                     return false;
                 }
 
+                // The handler is attached first, so a frame sent as soon as the card may notify is kept.
+                notificationCharacteristic.ValueChanged += OnValueChanged;
+
                 var subscribed = await notificationCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
                 if (subscribed != GattCommunicationStatus.Success)
@@ -109,7 +101,6 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
                     return false;
                 }
 
-                notificationCharacteristic.ValueChanged += OnValueChanged;
                 deviceOnline = true;
 
                 Logger.Info($"Connected to {DeviceName} PDU {gattSession.MaxPduSize}");
@@ -136,21 +127,16 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
             return result.Characteristics[0];
         }
 
-        /// <summary>
-        /// The card's frames, passed on as they came. The first byte names the endpoint.
-        /// </summary>
+        // The card's frames, passed on as they came; the first byte names the endpoint.
         private void OnValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             byte[] data = args.CharacteristicValue.ToArray();
-
-            LastResponseContainsData = data.Length != 0;
 
             OnDeviceNotification(new NotificationArgs()
             {
                 NotificationType = NotificationType.DeviceDataSent,
                 DeviceAddress = DeviceAddress,
                 Data = data,
-                ExtraData = data.Length != 0,
                 DeviceEndpointType = data.Length != 0 ? (DeviceEndpointType)data[0] : DeviceEndpointType.Unknown
             });
         }
@@ -185,10 +171,8 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
         {
         }
 
-        /// <summary>
-        /// Writes the buffer as one value, with response, to the status characteristic for Status,
-        /// else to the command characteristic. A failed write is reported as DeviceDataNotSent.
-        /// </summary>
+        // Writes the buffer as one value, with response, to the status characteristic for Status,
+        // else to the command characteristic. A failed write is reported as DeviceDataNotSent.
         public override async Task SendCommand(byte[] buffer, GattServiceEndpointType gattServiceEndpointType)
         {
             var characteristic = gattServiceEndpointType == GattServiceEndpointType.Status ? statusCharacteristic : commandCharacteristic;
@@ -226,10 +210,8 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
             });
         }
 
-        /// <summary>
-        /// Detaches the handlers and closes the service, the session and the device, which drops
-        /// the link once nothing else holds it. Always returns true; errors are logged.
-        /// </summary>
+        // Detaches the handlers and closes the service, the session and the device, which drops the
+        // link once nothing else holds it. Always returns true; errors are logged.
         public override bool Disconnect()
         {
             deviceOnline = false;
