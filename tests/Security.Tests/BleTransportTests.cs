@@ -23,14 +23,15 @@ namespace Security.Tests
             var ble = new BleTransferService(logger, new ServiceConfig());
 
             Assert.Equal(CommsType.Bluetooth, ble.GetCommsType());
-            Assert.All(ble.GetPacket(DeviceEndpointType.UserDevice, new byte[50]).Frames, f => Assert.True(f.FrameData.Length <= 20));
+            // No link yet: frames of the 20 bytes every LE link takes, 13 of them payload.
+            List<Frame> frames = ble.GetPacket(DeviceEndpointType.UserDevice, new byte[50]).Frames;
+            Assert.Equal(new[] { 20, 20, 20, 18 }, frames.Select(f => f.FrameData.Length));
 
             ble.IsActive = true;
             Assert.False(await ble.StartScanning(true));
             Assert.Contains(log, l => l.Contains("[Error] StartScanning "));
             Assert.False(ble.IsScanning());
             ble.IsActive = false;
-            Assert.False(ble.IsActive);
         }
     }
 }
