@@ -127,7 +127,9 @@ namespace Security.Tests
             ulong address = await CardOnReader();
 
             Assert.True((await Post<ConnectReply>("ConnectToDevice", new ConnectRequest { deviceAddress = address, readerName = Reader, sendDiscoveryMessage = true })).Connected);
-            Assert.True(await Until(async () => (await Post<DeviceInfoReply>("GetDeviceInfo", new DeviceInfoRequest { deviceAddress = address })).TransactionAckStatus >= 0));
+            Assert.True(await Until(async () => (await Post<GetTransactionStateReply>("GetTransactionState", new GetTransactionStateRequest { deviceAddress = address })).Success));
+            var info = await Post<DeviceInfoReply>("GetDeviceInfo", new DeviceInfoRequest { deviceAddress = address });
+            Assert.Equal((address, true, 1), (info.Address, info.Connected, info.TransactionAckStatus));
             Assert.Contains((await Post<GetConnectedDevicesReply>("GetConnectedDevices", new GetConnectedDevicesRequest())).devices, d => d.Address == address && d.Connected);
 
             var packet = (await Post<GetPacketReply>("GetPacket", new GetPacketRequest { endpointType = DeviceEndpointType.UserDevice, buffer = SerenityMessage.CreateSetTime(), validCRC = true })).packet;

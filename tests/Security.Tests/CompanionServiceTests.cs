@@ -46,6 +46,7 @@ namespace Security.Tests
         public async Task DisposeAsync()
         {
             card?.Dispose();
+            File.WriteAllLines($"/tmp/ctest/log-{DateTime.Now:HHmmssfff}.txt", log); // DEBUG
             factory.Dispose();
             await vgs.DisposeAsync();
         }

@@ -1,11 +1,8 @@
 /*
- * Reaches cards over Bluetooth LE through Windows' own API. An advertisement watcher, filtered on
- * the card's GATT service, fills the list of available cards; paired cards come from the paired LE
- * devices that hold the service. ConnectToDevice opens a Device by address, whose notifications
- * (the card's frames, a dropped link) go to the base. Packets go out frame by frame at the link's
- * frame size with TXDelayMS between frames. The adapter, its radio and unpairing are asked of
- * Windows when called. Nothing here touches WinRT until the transport is used, so constructing it
- * and taking it down while it is not live work on any machine.
+ * Cards over Bluetooth LE through Windows' own API. A watcher filtered on the card's GATT service
+ * lists the cards in range; paired cards are the paired LE devices holding the service. A Device
+ * per connected card passes its frames and a dropped link to the base. Frames go out at the link's
+ * frame size, TXDelayMS apart. No WinRT is touched until the transport is used.
  */
 using System.Collections.Concurrent;
 using Windows.Devices.Bluetooth;
@@ -208,7 +205,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
         // The smallest frame any connected link takes; the LE minimum while none is connected.
         public override int GetTXMaxFrameSize()
         {
-            return devices.Values.Select(x => x.MaxFrameSize).DefaultIfEmpty(Device.DefaultMaxPduSize - 3).Min();
+            return devices.Values.Select(x => x.MaxFrameSize).DefaultIfEmpty(Device.DefaultMaxPduSize - Device.AttHeaderSize).Min();
         }
 
         // A GATT link has no transaction to open or close.
@@ -389,17 +386,9 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
 
         private async Task<Radio> GetRadio()
         {
-            try
-            {
-                var bluetoothAdapter = await GetAdapter();
+            var bluetoothAdapter = await GetAdapter();
 
-                return bluetoothAdapter is null ? null : await bluetoothAdapter.GetRadioAsync();
-            }
-            catch (Exception ex)
-            {
-                Logger.Error($"Bluetooth radio {ex.Message}");
-                return null;
-            }
+            return bluetoothAdapter is null ? null : await bluetoothAdapter.GetRadioAsync();
         }
 
         // Usable: there is an adapter and its radio is on.
@@ -428,7 +417,15 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
 
         public override async Task<bool> GetBluetoothState()
         {
-            return (await GetRadio())?.State == RadioState.On;
+            try
+            {
+                return (await GetRadio())?.State == RadioState.On;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"GetBluetoothState {ex.Message}");
+                return false;
+            }
         }
 
         // Switches the Bluetooth radio on or off; a refusal is logged.

@@ -19,7 +19,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE.Models
         // The PDU every LE link supports before a larger one is agreed, and the 3 bytes of it the
         // ATT header of a write or a notification takes.
         public const int DefaultMaxPduSize = 23;
-        private const int AttHeaderSize = 3;
+        public const int AttHeaderSize = 3;
 
         private BluetoothLEDevice bleDevice;
         private GattDeviceService gattService;
