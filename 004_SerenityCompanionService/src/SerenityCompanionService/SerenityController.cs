@@ -123,6 +123,9 @@ public class SerenityController(ISerenityCompanionService service) : ControllerB
 
     [HttpPost] public GetDeviceFromAddressReply GetDeviceFromAddress(GetDeviceFromAddressRequest r) => service.GetDeviceFromAddress(r.deviceAddress);
 
+    /// <summary>
+    /// No member of its own: the device info of GetConnectedDeviceInfo.
+    /// </summary>
     [HttpPost] public async Task<GetDeviceInfoFromAddressReply> GetDeviceInfoFromAddress(GetDeviceInfoFromAddressRequest r)
     {
         var reply = await service.GetConnectedDeviceInfo(r.deviceAddress);
