@@ -46,7 +46,6 @@ namespace Security.Tests
         public async Task DisposeAsync()
         {
             card?.Dispose();
-            File.WriteAllLines($"/tmp/ctest/log-{DateTime.Now:HHmmssfff}.txt", log); // DEBUG
             factory.Dispose();
             await vgs.DisposeAsync();
         }

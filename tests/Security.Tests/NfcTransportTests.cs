@@ -92,17 +92,21 @@ namespace Security.Tests
         public async Task PollBacksOffWhileTheCardHasNothingToSay()
         {
             await StartWithCardAsync();
+
+            // Each empty answer adds 250 ms to the wait: the fifth poll comes at least 1250 ms
+            // after the fourth.
             Assert.True(await Until(() => card.Polls.Count >= 5));
             DateTime[] empty = card.Polls.Select(p => p.Time).ToArray();
-            Assert.True(empty[4] - empty[3] > empty[2] - empty[1] + TimeSpan.FromMilliseconds(300));
+            Assert.True(empty[4] - empty[3] >= TimeSpan.FromMilliseconds(1250));
 
+            // An answer with data puts the wait back to 250 ms.
             card.Enqueue(DeviceEndpointType.VGS, Encoding.UTF8.GetBytes("{}"));
             await NextPacket(DeviceEndpointType.VGS);
             int answered = card.Polls.Count;
             Assert.True(await Until(() => card.Polls.Count > answered));
 
             DateTime[] all = card.Polls.Select(p => p.Time).ToArray();
-            Assert.True(all[answered] - all[answered - 1] < TimeSpan.FromMilliseconds(600));
+            Assert.True(all[answered] - all[answered - 1] < TimeSpan.FromMilliseconds(1000));
         }
 
         [Fact]

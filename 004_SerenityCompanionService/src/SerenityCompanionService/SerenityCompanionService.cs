@@ -230,7 +230,7 @@ public class SerenityCompanionService : ISerenityCompanionService
         ApplyActive();
         if (request.autoResumeAfterSeconds > 0)
         {
-            resumeTimer = new Timer(_ => ResumeConnection(new ResumeConnectionRequest()), null, TimeSpan.FromSeconds(request.autoResumeAfterSeconds), Timeout.InfiniteTimeSpan);
+            resumeTimer = new Timer(_ => _ = ResumeConnection(new ResumeConnectionRequest()), null, TimeSpan.FromSeconds(request.autoResumeAfterSeconds), Timeout.InfiniteTimeSpan);
         }
         return new PauseConnectionReply { Success = true };
     }
@@ -322,11 +322,13 @@ public class SerenityCompanionService : ISerenityCompanionService
     public void UnregisterDeviceClient(string owner)
     {
         Logger.Info("UnregisterDeviceClient " + owner);
+        List<SerenityCompanionDevice> devices;
         lock (devicesLock)
         {
             deviceClients.Remove(owner);
+            devices = SerenityCompanionDevices.ToList();
         }
-        foreach (SerenityCompanionDevice device in SerenityCompanionDevices.ToList())
+        foreach (SerenityCompanionDevice device in devices)
         {
             ReleaseDevice(device.SelectedDeviceAddress, owner);
         }
