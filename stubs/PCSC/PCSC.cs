@@ -349,7 +349,7 @@ namespace PCSC.Monitoring
             cancelled = false;
             context = handle;
             monitoring = true;
-            Task.Run(() => Watch(handle, reader));
+            Task.Factory.StartNew(() => Watch(handle, reader), TaskCreationOptions.LongRunning);
         }
 
         private void Watch(nint handle, string reader)

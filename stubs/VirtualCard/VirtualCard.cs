@@ -81,11 +81,6 @@ namespace Card
         public CardData Data { get; }
 
         /// <summary>
-        /// Every data command's endpoint and payload, in the order they came.
-        /// </summary>
-        public ConcurrentQueue<(byte Endpoint, byte[] Payload)> Received { get; } = new();
-
-        /// <summary>
         /// When each poll came and its P1 flags.
         /// </summary>
         public ConcurrentQueue<(DateTime Time, byte P1)> Polls { get; } = new();
@@ -207,7 +202,6 @@ namespace Card
         /// </summary>
         private byte[] Receive(byte endpoint, byte[] payload)
         {
-            Received.Enqueue((endpoint, payload));
             logger?.Info($"Virtual card got {payload.Length} bytes on endpoint {endpoint}");
 
             if (endpoint == VGS && activating)
