@@ -92,7 +92,9 @@ namespace Card
         {
             client = new TcpClient();
             await client.ConnectAsync(host, port);
-            running = Task.Run(RunAsync);
+            // A thread of its own, as a card is a device of its own: it answers while the host's
+            // thread pool is busy with the reader calls that wait for it.
+            running = Task.Factory.StartNew(Run, TaskCreationOptions.LongRunning);
             logger?.Info($"Virtual card on the reader at {host}:{port}");
         }
 
@@ -112,7 +114,7 @@ namespace Card
             outbox.Enqueue(Frame((byte)endpoint, payload));
         }
 
-        private async Task RunAsync()
+        private void Run()
         {
             try
             {
@@ -121,14 +123,14 @@ namespace Card
 
                 while (true)
                 {
-                    await stream.ReadExactlyAsync(length);
+                    stream.ReadExactly(length);
                     byte[] message = new byte[length[0] << 8 | length[1]];
-                    await stream.ReadExactlyAsync(message);
+                    stream.ReadExactly(message);
 
                     byte[] answer = message.Length == 1 ? Control(message[0]) : Command(message);
 
                     if (answer != null)
-                        await stream.WriteAsync(new byte[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray());
+                        stream.Write(new byte[] { (byte)(answer.Length >> 8), (byte)answer.Length }.Concat(answer).ToArray());
                 }
             }
             catch (Exception e)
