@@ -127,9 +127,10 @@ namespace Security.Tests
             ulong address = await CardOnReader();
 
             Assert.True((await Post<ConnectReply>("ConnectToDevice", new ConnectRequest { deviceAddress = address, readerName = Reader, sendDiscoveryMessage = true })).Connected);
-            Assert.True(await Until(async () => (await Post<GetTransactionStateReply>("GetTransactionState", new GetTransactionStateRequest { deviceAddress = address })).Success));
-            var info = await Post<DeviceInfoReply>("GetDeviceInfo", new DeviceInfoRequest { deviceAddress = address });
-            Assert.Equal((address, true, 1), (info.Address, info.Connected, info.TransactionAckStatus));
+            // The handshake asks the card's transaction state once its discovery endpoint is acknowledged.
+            DeviceInfoReply info = null;
+            Assert.True(await Until(async () => (info = await Post<DeviceInfoReply>("GetDeviceInfo", new DeviceInfoRequest { deviceAddress = address })).TransactionAckStatus == 1));
+            Assert.Equal((address, true), (info.Address, info.Connected));
             Assert.Contains((await Post<GetConnectedDevicesReply>("GetConnectedDevices", new GetConnectedDevicesRequest())).devices, d => d.Address == address && d.Connected);
 
             var packet = (await Post<GetPacketReply>("GetPacket", new GetPacketRequest { endpointType = DeviceEndpointType.UserDevice, buffer = SerenityMessage.CreateSetTime(), validCRC = true })).packet;

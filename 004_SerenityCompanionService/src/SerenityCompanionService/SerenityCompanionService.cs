@@ -976,6 +976,7 @@ public class SerenityCompanionService : ISerenityCompanionService
                 device.discoveryEndpointTries = 0;
                 device.SessionProven = device.DeviceSession = true;
                 device.RejoiningSession = device.ReassertingDiscoveryEndpoint = false;
+                _ = Task.Run(() => SendTransactionState(device));
             }
         }
         else if (messageType == SerenityMessageType.TransactionState)
