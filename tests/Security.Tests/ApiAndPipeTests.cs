@@ -18,6 +18,7 @@ using SerenityCompanion.Models.Models;
 using SerenityCompanion.Models.Pipe;
 using SerenityCompanionService;
 using Xunit;
+using static Security.Tests.Wait;
 
 namespace Security.Tests
 {
@@ -68,18 +69,6 @@ namespace Security.Tests
             DevicePipeReply reply = await Call(pipe, action, body);
             Assert.True(reply.ok, reply.error);
             return JsonConvert.DeserializeObject<T>(reply.body);
-        }
-
-        private static async Task<bool> Until(Func<Task<bool>> condition)
-        {
-            for (DateTime end = DateTime.UtcNow.AddSeconds(15); !await condition(); await Task.Delay(100))
-            {
-                if (DateTime.UtcNow > end)
-                {
-                    return false;
-                }
-            }
-            return true;
         }
 
         /// <summary>

@@ -19,6 +19,7 @@ using SerenityCompanionService;
 using TransferService.Core.Interfaces;
 using Vgs;
 using Xunit;
+using static Security.Tests.Wait;
 
 namespace Security.Tests
 {
@@ -275,25 +276,6 @@ namespace Security.Tests
             Assert.False(empty.Success);
             Assert.Equal("Nothing to send", empty.message);
             Assert.False((await service.GetDiscoveryEndpoint(42, 1)).Success);
-        }
-
-        private static Task<bool> Until(Func<bool> condition, int seconds = 15)
-        {
-            return Until(() => Task.FromResult(condition()), seconds);
-        }
-
-        private static async Task<bool> Until(Func<Task<bool>> condition, int seconds = 15)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!await condition())
-            {
-                if (DateTime.UtcNow > end)
-                {
-                    return false;
-                }
-                await Task.Delay(100);
-            }
-            return true;
         }
     }
 }

@@ -12,6 +12,7 @@ using DorlaDex.Common.TransferService.SerenityCompanion;
 using TransferService.Core.Models;
 using Xunit;
 using NfcTransferService = DorlaDex.Common.TransferService.NFC.TransferServiceImpl;
+using static Security.Tests.Wait;
 
 namespace Security.Tests
 {
@@ -212,26 +213,6 @@ namespace Security.Tests
             PacketReceivedArgs found = null;
             Assert.True(await Until(() => (found = packets.FirstOrDefault(p => p.DeviceEndpointType == type)) != null));
             return found;
-        }
-
-        private static Task<bool> Until(Func<bool> condition, int seconds = 10)
-        {
-            return Until(() => Task.FromResult(condition()), seconds);
-        }
-
-        private static async Task<bool> Until(Func<Task<bool>> condition, int seconds = 10)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-
-            while (!await condition())
-            {
-                if (DateTime.UtcNow > end)
-                    return false;
-
-                await Task.Delay(50);
-            }
-
-            return true;
         }
     }
 }
