@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Forms;
 using DorlaDex.Common.Loggers.SeriLog;
 using DorlaDex.Common.TransferService.Core.Enum;
+using Microsoft.Win32;
 using Prism.Events;
 using Prism.Ioc;
 using SerenityCompanion.Events;
@@ -47,10 +48,27 @@ namespace SerenityCompanion
             // The window subscribes before the view model's first status check publishes.
             new TrayWindow(eventAggregator);
             viewModel = new MainWindowViewModel(container, eventAggregator, container.Resolve<DorlaDex.Common.Utilities.ILogger>(), container.Resolve<ITransferService>());
+            SystemEvents.SessionSwitch += OnSessionSwitch;
+        }
+
+        /// <summary>
+        /// The lock flag that the view model sends with every activity report.
+        /// </summary>
+        private void OnSessionSwitch(object sender, SessionSwitchEventArgs e)
+        {
+            if (e.Reason == SessionSwitchReason.SessionLock)
+            {
+                viewModel.SessionLocked = true;
+            }
+            else if (e.Reason == SessionSwitchReason.SessionUnlock)
+            {
+                viewModel.SessionLocked = false;
+            }
         }
 
         protected override void OnExit(ExitEventArgs e)
         {
+            SystemEvents.SessionSwitch -= OnSessionSwitch;
             viewModel?.OnClosing();
             logger?.CleanUp();
             base.OnExit(e);

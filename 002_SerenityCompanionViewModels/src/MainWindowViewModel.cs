@@ -374,6 +374,7 @@ namespace SerenityCompanion.ViewModels
                                             canSendCommandGarraNor = response.TransactionAckStatus == (int)SerenityTransactionAckStatus.Connected;
 
                                             SelectedDeviceAddress = deviceAddress;
+                                            SelectedDeviceName = readerName;
                                         }
                                         else
                                         {
@@ -569,8 +570,8 @@ namespace SerenityCompanion.ViewModels
                 var cancellationSource = new CancellationTokenSource();
                 CancellationToken cancellationToken = cancellationSource.Token;
 
-                // Waits up to 30 and asks for no automatic reconnect. SelectedDeviceName is passed
-                // as the reader name even when it is null.
+                // Waits up to 30 and asks for no automatic reconnect. SelectedDeviceName is the
+                // reader the status check found, and null for a Bluetooth device.
                 ConnectionSettings connectionSettings = new ConnectionSettings { deviceAddress = SelectedDeviceAddress, readerName = SelectedDeviceName, maxWaitTimeSeconds = 30, reconnect = false, cancellationToken = cancellationToken };
                 await transferService.ConnectToDevice(connectionSettings);
             }

@@ -1,6 +1,6 @@
 /*
  * Names the kind of security-key ceremony and the transport hints as bit flags, so hints combine
- * with OR, for example Usb | Nfc = 3.
+ * with OR, for example UsbCtap | Nfc = 3.
  */
 using System;
 using Newtonsoft.Json;

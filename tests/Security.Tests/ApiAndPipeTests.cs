@@ -111,6 +111,16 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task AdapterCallsInReaderModeAskTheReaderTransport()
+        {
+            await Post<SetCommsModeReply>("SetCommsMode", new SetCommsModeRequest { commsMode = CommsMode.ContactlessReader });
+
+            Assert.True((await Post<IsBluetoothLowEnergySupportedReply>("IsBluetoothLowEnergySupported", new object())).IsSupported);
+            // The vpcd reader is attached; no Bluetooth class is touched.
+            Assert.True(await Until(async () => (await Post<GetBluetoothStateReply>("GetBluetoothState", new object())).bluetoothState));
+        }
+
+        [Fact]
         public async Task DeviceJobsGoThroughTheirRoutes()
         {
             ulong address = await CardOnReader();

@@ -11,6 +11,7 @@ using System.Text;
 using DorlaDex.Common.Loggers.SeriLog;
 using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Models;
+using DorlaDex.Common.TransferService.SerenityCompanion;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Prism.Events;
@@ -153,6 +154,21 @@ namespace Security.Tests
             Assert.Equal((9, "R", true), ((int)sent[3].Body["deviceAddress"], (string)sent[3].Body["readerName"], (bool)sent[3].Body["sendDiscoveryMessage"]));
             Assert.Equal(9, (int)sent[4].Body["deviceAddress"]);
             Assert.Equal((12.5, true), ((double)sent[5].Body["idleSeconds"], (bool)sent[5].Body["sessionLocked"]));
+        }
+
+        [Fact]
+        public async Task CardCommandWithoutConnectStartsThePacketPoll()
+        {
+            reply = "{\"Success\":true,\"packet\":{\"DeviceEndpointType\":2},\"packets\":[{\"deviceAddress\":7,\"deviceEndpointType\":2,\"added\":1000,\"payload\":\"AQI=\"}]}";
+            var transfer = new SerenityCompanionTransferService(logger);
+            var raised = new TaskCompletionSource<PacketReceivedArgs>();
+            transfer.PacketNotification += p => raised.TrySetResult(p);
+
+            await transfer.SendCommand(7, transfer.GetPacket(DeviceEndpointType.UserDevice, SerenityMessage.CreateSetTime(), addMsgHeader: true));
+
+            Assert.Equal("01-02", BitConverter.ToString((await Within(raised.Task)).Payload));
+            transfer.DisconnectDevice(7);
+            Assert.Contains(requests, x => x.Action.EndsWith("sendcommand"));
         }
 
         [Fact]

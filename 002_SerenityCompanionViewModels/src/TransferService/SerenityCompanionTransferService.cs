@@ -67,10 +67,12 @@ namespace TransferService.SerenityCompanion
         }
 
         /// <summary>
-        /// The service frames the payload for its live transport, then sends that packet.
+        /// The service frames the payload for its live transport, then sends that packet. The
+        /// device's packets are polled from then on, as after ConnectToDevice.
         /// </summary>
         public override async Task SendCommand(ulong deviceAddress, Packet packet, List<Frame> listFrames)
         {
+            StartPolling(deviceAddress);
             var framed = await api.GetPacket(packet.DeviceEndpointType, packet.Payload);
             if (framed == null || !framed.Success)
             {

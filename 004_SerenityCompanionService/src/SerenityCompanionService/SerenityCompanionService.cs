@@ -565,7 +565,7 @@ public class SerenityCompanionService : ISerenityCompanionService
 
     public Task<bool> IsBluetoothLowEnergySupported()
     {
-        return Bluetooth.IsAdapterSupported();
+        return transferService.IsAdapterSupported();
     }
 
     public Task<string> GetBluetoothAdapterAddress()
@@ -580,7 +580,7 @@ public class SerenityCompanionService : ISerenityCompanionService
 
     public Task<bool> GetBluetoothState()
     {
-        return Bluetooth.GetBluetoothState();
+        return transferService.GetAdapterStatus();
     }
 
     public Task ChangeBluetoothState(bool bluetoothState)
@@ -739,6 +739,12 @@ public class SerenityCompanionService : ISerenityCompanionService
             case NotificationType.NFCReaderStateChanged:
             case NotificationType.NFCStateChange:
                 nfcReaderState = e.NFCReaderStateType;
+                break;
+            case NotificationType.DeviceConnected:
+                if (GetSerenityCompanionDeviceInfo(e.DeviceAddress) is { } reconnected)
+                {
+                    reconnected.IsConnected = true;
+                }
                 break;
             case NotificationType.DeviceDisconnected:
                 if (GetSerenityCompanionDeviceInfo(e.DeviceAddress) is { } device)

@@ -1,7 +1,7 @@
 /*
  * The card's GATT service and its characteristics: the one place their UUIDs are written. The card
  * advertises the service; the companion writes commands and status and receives the card's frames
- * as notifications.
+ * as notifications. The UUIDs are placeholders: the first commit names none (see the README).
  */
 namespace DorlaDex.Common.TransferService.BluetoothLE
 {

@@ -335,11 +335,10 @@ namespace DorlaDex.Common.TransferService.Core
         }
 
         /// <summary>
-        /// By default a status poll to the device.
+        /// By default nothing: a transport whose link needs it sends its own keep-alive.
         /// </summary>
         protected virtual void SendKeepAlivePayload(ulong deviceAddress)
         {
-            _ = SendCommand(deviceAddress, GetPacket(DeviceEndpointType.DeviceStatus, new byte[0]));
         }
 
         /// <summary>
