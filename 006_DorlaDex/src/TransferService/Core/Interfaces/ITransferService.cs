@@ -73,7 +73,6 @@ namespace TransferService.Core.Interfaces
         Task<bool> IsAdapterSupported();
         void ResetAdapterStatus();
         Task<string> GetBluetoothAdapterAddress();
-        Task<bool> GetBluetoothState();
         Task ChangeBluetoothState(bool bluetoothState);
     }
 }

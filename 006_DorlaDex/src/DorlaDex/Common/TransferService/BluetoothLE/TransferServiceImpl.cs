@@ -394,7 +394,15 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
         // Usable: there is an adapter and its radio is on.
         public override async Task<bool> GetAdapterStatus()
         {
-            return await GetBluetoothState();
+            try
+            {
+                return (await GetRadio())?.State == RadioState.On;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"GetAdapterStatus {ex.Message}");
+                return false;
+            }
         }
 
         public override async Task<bool> IsAdapterSupported()
@@ -413,19 +421,6 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
             var bluetoothAdapter = await GetAdapter();
 
             return bluetoothAdapter is null ? string.Empty : string.Join(":", Enumerable.Range(0, 6).Select(i => ((bluetoothAdapter.BluetoothAddress >> (40 - 8 * i)) & 0xFF).ToString("X2")));
-        }
-
-        public override async Task<bool> GetBluetoothState()
-        {
-            try
-            {
-                return (await GetRadio())?.State == RadioState.On;
-            }
-            catch (Exception ex)
-            {
-                Logger.Error($"GetBluetoothState {ex.Message}");
-                return false;
-            }
         }
 
         // Switches the Bluetooth radio on or off; a refusal is logged.

@@ -476,11 +476,6 @@ namespace DorlaDex.Common.TransferService.Core
             return Task.FromResult(string.Empty);
         }
 
-        public virtual Task<bool> GetBluetoothState()
-        {
-            return Task.FromResult(false);
-        }
-
         public virtual Task ChangeBluetoothState(bool bluetoothState)
         {
             Logger.Info($"ChangeBluetoothState {bluetoothState}: {GetCommsType()} has no radio");
