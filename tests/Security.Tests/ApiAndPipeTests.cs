@@ -11,8 +11,10 @@ using Card;
 using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.TransferService.SerenityCompanion;
+using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using SerenityCompanion.Models.Models;
 using SerenityCompanion.Models.Pipe;
@@ -167,6 +169,13 @@ namespace Security.Tests
             Assert.Equal(allowed, Assert.Single(yes.Headers.GetValues("Access-Control-Allow-Origin")));
             Assert.Equal("true", Assert.Single(yes.Headers.GetValues("Access-Control-Allow-Private-Network")));
             Assert.False(no.Headers.Contains("Access-Control-Allow-Origin"));
+
+            // Startup, from another version of the service, holds the same policy.
+            var services = new ServiceCollection();
+            new Startup().ConfigureServices(services);
+            var policy = services.BuildServiceProvider().GetRequiredService<IOptions<CorsOptions>>().Value.GetPolicy("CorsPolicy");
+            Assert.True(policy.IsOriginAllowed(allowed));
+            Assert.False(policy.IsOriginAllowed("https://elsewhere.example"));
         }
 
         [Fact]

@@ -13,11 +13,11 @@ namespace SerenityCompanionService
         
         public void ConfigureServices(IServiceCollection services)
         {
-            // Any origin, method and header is allowed. AllowAnyOrigin cannot be combined with
-            // AllowCredentials; ASP.NET Core rejects that pairing.
+            // Only the brand's web origins may call cross-origin, as in Program; any method and
+            // header is allowed.
             services.AddCors(o => o.AddPolicy("CorsPolicy", builder =>
             {
-                builder.AllowAnyOrigin()
+                builder.WithOrigins(WhiteLabel.Brand.WebOrigins)
                        .AllowAnyMethod()
                        .AllowAnyHeader();
             }));
