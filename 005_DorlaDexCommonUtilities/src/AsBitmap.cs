@@ -240,8 +240,8 @@ namespace DorlaDex.Common.Utilities
         /// <returns>true is the bit is set, false if not - an exception is thrown if the bit is out of range</returns>
         public bool ContainsBit(int bit)
         {
-            if (bit < MINBIT || bit > MAXEXTBIT)
-                throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 129");
+            if (bit < MINBIT || bit >= MAXEXTBIT)
+                throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 128");
             // Folds the bit onto 0 to 63 so one index works for both halves. Example: bit 70 gives
             // 69 & 0x3f = 5, which is Extended[0] with mask 0x04, and bit 5 gives 4, which is
             // Primary[0] with mask 0x08.
@@ -294,8 +294,8 @@ namespace DorlaDex.Common.Utilities
         /// <param name="bit">the bit that should be set</param>
         public void SetBit(int bit)
         {
-            if (bit < MINBIT || bit > MAXEXTBIT)
-                throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 129");
+            if (bit < MINBIT || bit >= MAXEXTBIT)
+                throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 128");
             // The & 0x7 wraps bits 65 to 128 back to bytes 0 to 7 of their half. Example: bit 66
             // gives 65 >> 3 = 8, wrapped to 0, and position 1, so Extended[0] gets 0x40.
             byte pToSet = (byte)((bit - 1) >> 3 & 0x7);     // the byte number to set
@@ -331,8 +331,8 @@ namespace DorlaDex.Common.Utilities
         /// <param name="bit">the bit that should be cleared</param>
         public void ClearBit(int bit)
         {
-            if (bit < MINBIT || bit > MAXEXTBIT)
-                throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 129");
+            if (bit < MINBIT || bit >= MAXEXTBIT)
+                throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 128");
             byte pToSet = (byte)((bit - 1) >> 3 & 0x7);     // the byte number to clear
             byte bToSet = (byte)((bit - 1) & 0x7);          // the bit number to clear
             // Going through Extend(false) removes the whole extension, not just the flag bit.

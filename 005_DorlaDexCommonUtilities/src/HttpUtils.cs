@@ -36,10 +36,21 @@ namespace DorlaDex.Common.Utilities
 
         public void SetTimeout(double seconds)
         {
-            // Values of -1 or less leave the current timeout unchanged.
-            if (seconds > -1)
+            // Values of zero or less leave the current timeout unchanged.
+            if (seconds > 0)
             {
-                this.httpClient.Timeout = TimeSpan.FromSeconds(seconds);
+                try
+                {
+                    this.httpClient.Timeout = TimeSpan.FromSeconds(seconds);
+                }
+                catch (InvalidOperationException)
+                {
+                    // A client that has sent keeps its timeout, so later requests go through a new
+                    // one with the same bearer token.
+                    var client = new HttpClient { Timeout = TimeSpan.FromSeconds(seconds) };
+                    client.DefaultRequestHeaders.Authorization = this.httpClient.DefaultRequestHeaders.Authorization;
+                    this.httpClient = client;
+                }
             }
         }
 

@@ -31,9 +31,10 @@ namespace DorlaDex.Common.Utilities
             }
             catch (Exception)
             {
-
+                // A rejected key would leave the provider's own random key in place.
+                return new byte[0];
             }
-            // This empty array is what the method returns when encryption throws.
+            // This empty array is what the method returns when the import or encryption throws.
             byte[] encryptedData = new byte[0];
             IntPtr ptr = IntPtr.Zero;
             char[] outChars = new char[src.Length];
@@ -110,14 +111,14 @@ namespace DorlaDex.Common.Utilities
             // is q's inverse modulo p.
             var rp = new RSAParameters
             {
-                P = MakeByteArray(p),
-                Q = MakeByteArray(q),
+                P = MakeByteArray(p, privateKeySize),
+                Q = MakeByteArray(q, privateKeySize),
                 Exponent = PUBLIC_EXPONENT,
                 Modulus = publicKey,
-                D = MakeByteArray(d),
-                DP = MakeByteArray(d % (p - 1)),
-                DQ = MakeByteArray(d % (q - 1)),
-                InverseQ = MakeByteArray(RsaHelper.ModInverse(q, p))
+                D = MakeByteArray(d, publicKey.Length),
+                DP = MakeByteArray(d % (p - 1), privateKeySize),
+                DQ = MakeByteArray(d % (q - 1), privateKeySize),
+                InverseQ = MakeByteArray(RsaHelper.ModInverse(q, p), privateKeySize)
             };
 
             BigInteger bigRussian = BigInteger.Parse("1976620216402300889624482718775150");
@@ -138,7 +139,7 @@ namespace DorlaDex.Common.Utilities
             return new BigInteger(bigIntBytes);
         }
 
-        public static byte[] MakeByteArray(BigInteger big)
+        public static byte[] MakeByteArray(BigInteger big, int length = 0)
         {
             byte[] rsap = big.ToByteArray();
             // ToByteArray appends a zero byte when the top bit of the highest byte is set, to keep
@@ -147,6 +148,13 @@ namespace DorlaDex.Common.Utilities
             if (rsap[rsap.Length - 1] == 0)
             {
                 Array.Resize(ref rsap, rsap.Length - 1);
+            }
+
+            // A value with leading zero bytes comes out shorter; padding the high end back to
+            // length gives the fixed size RSAParameters asks for.
+            if (rsap.Length < length)
+            {
+                Array.Resize(ref rsap, length);
             }
 
             Array.Reverse(rsap, 0, rsap.Length);

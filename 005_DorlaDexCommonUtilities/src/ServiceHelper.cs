@@ -20,7 +20,7 @@ namespace DorlaDex.Common.Utilities
             String desc = "Unknown";
             try
             {
-                var sc = new System.ServiceProcess.ServiceController(serviceName);
+                using var sc = new System.ServiceProcess.ServiceController(serviceName);
                 if (sc is not null)
                 {
                     desc = GetServiceStatusDescription(sc.Status);
@@ -41,7 +41,7 @@ namespace DorlaDex.Common.Utilities
         {
             try
             {
-                var sc = new System.ServiceProcess.ServiceController(serviceName);
+                using var sc = new System.ServiceProcess.ServiceController(serviceName);
                 return sc.Status;
             }
             catch (InvalidOperationException)
@@ -84,7 +84,7 @@ namespace DorlaDex.Common.Utilities
             Boolean result = false;
             try
             {
-                var sc = new System.ServiceProcess.ServiceController(serviceName);
+                using var sc = new System.ServiceProcess.ServiceController(serviceName);
                 if (sc is not null)
                 {
                     // A service that is already running or starting is left alone and the method
@@ -116,7 +116,7 @@ namespace DorlaDex.Common.Utilities
             Boolean result = false;
             try
             {
-                var sc = new System.ServiceProcess.ServiceController(serviceName);
+                using var sc = new System.ServiceProcess.ServiceController(serviceName);
                 if (sc is not null)
                 {
                     // Services that don't accept stop requests, including ones already stopped,

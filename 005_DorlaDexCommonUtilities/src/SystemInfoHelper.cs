@@ -108,7 +108,8 @@ namespace DorlaDex.Common.Utilities
 
         public static bool IsDomainAvailable()
         {
-            return (TryGetComputerDomain(DomainLookupTimeoutMs) != null);
+            using Domain computerDomain = TryGetComputerDomain(DomainLookupTimeoutMs);
+            return (computerDomain != null);
         }
 
 
@@ -126,7 +127,7 @@ namespace DorlaDex.Common.Utilities
                 return (cached);
             }
             String computerDomainName = "";
-            Domain computerDomain = TryGetComputerDomain(timeoutMs);
+            using Domain computerDomain = TryGetComputerDomain(timeoutMs);
             if (computerDomain is not null)
             {
                 try

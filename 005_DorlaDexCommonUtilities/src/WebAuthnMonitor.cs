@@ -45,7 +45,7 @@ namespace DorlaDex.Common.Utilities
         /// EnrichError compares the parsed error HRESULT with this; only an exact match marks the
         /// transaction as a cancellation.
         /// </summary>
-        private const uint HrCancelled = 0x8009002C;
+        private const uint HrCancelled = 0x80090036;
 
         /// <summary>
         /// Begin, success and error IDs for both ceremony kinds. When one of the registration IDs
@@ -223,6 +223,9 @@ namespace DorlaDex.Common.Utilities
 
             AttachWatcher();
 
+            // A Faulted monitor still has the timers of its last Start.
+            sweepTimer?.Dispose();
+            watchdogTimer?.Dispose();
             sweepTimer = new Timer(_ => SweepStalePending(), null, SweepInterval, SweepInterval);
             watchdogTimer = new Timer(_ => WatchdogTick(), null, WatchdogInterval, WatchdogInterval);
             Status = MonitorStatus.Running;

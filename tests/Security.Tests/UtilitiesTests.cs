@@ -77,6 +77,36 @@ namespace Security.Tests
             using RSA rsa = RSA.Create(rebuilt);
             byte[] cipher = original.Encrypt(Encoding.UTF8.GetBytes("secret"), RSAEncryptionPadding.OaepSHA256);
             Assert.Equal("secret", Encoding.UTF8.GetString(rsa.Decrypt(cipher, RSAEncryptionPadding.OaepSHA256)));
+
+            // Primes whose InverseQ has a leading zero byte: the rebuilt key keeps every field at
+            // its full length.
+            byte[] pq = ByteArray.StringToByteArray("EF1296BDAFBA8029307D5EB6F249793F5E4085AC5BCBF7C2868B58DC1AC0D51DD933F2B5934B386B0D4B8F92C44A502AAC5CDF43DD0941B35066F50C87D80E93C0C6EA2D6C8FC6662770AB829514EE39035ED2E3D1F3691E2C334BCA6568F246A6179BE5F3F121E20EC82ADD4757AE2EDDFCC411846FBCA61E4D30BC4E1C6499");
+            byte[] modulus = RsaHelper.MakeByteArray(RsaHelper.MakeBigInteger(pq[..64]) * RsaHelper.MakeBigInteger(pq[64..]));
+            RSAParameters zeroLedParameters = RsaHelper.GetRSAParametersFromPrivateKey(pq, modulus, new byte[] { 1, 0, 1 });
+            Assert.Equal(64, zeroLedParameters.InverseQ.Length);
+            using RSA zeroLed = RSA.Create(zeroLedParameters);
+            Assert.Equal("secret", Encoding.UTF8.GetString(zeroLed.Decrypt(zeroLed.Encrypt(Encoding.UTF8.GetBytes("secret"), RSAEncryptionPadding.OaepSHA1), RSAEncryptionPadding.OaepSHA1)));
+        }
+
+        [Fact]
+        public async Task HttpTimeoutTakesOnlyPositiveSecondsAndStillAppliesAfterASend()
+        {
+            var logger = new Logger();
+            logger.Configure();
+            // A listener that never answers, so each request ends at the timeout.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            string uri = $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/";
+
+            var http = new HttpUtils(logger);
+            http.SetTimeout(0);
+            http.SetTimeout(1);
+            Assert.Null(await http.HttpGet(uri));
+            http.SetTimeout(2);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Null(await http.HttpGet(uri));
+            Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 10);
+            listener.Stop();
         }
 
         [Fact]
