@@ -5,9 +5,12 @@
 using System.Collections.Concurrent;
 using System.Text;
 using Card;
+using PCSC;
+using PCSC.Monitoring;
 using DorlaDex.Common.Loggers.SeriLog;
 using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Models;
+using DorlaDex.Common.TransferService.NFC.Models;
 using DorlaDex.Common.TransferService.SerenityCompanion;
 using TransferService.Core.Models;
 using Xunit;
@@ -159,6 +162,24 @@ namespace Security.Tests
 
             Assert.True(await nfc.ConnectToDevice(new ConnectionSettings { readerName = Reader, deviceName = Reader, deviceAddress = address }));
             Assert.True(await Until(() => !card.Polls.IsEmpty));
+        }
+
+        [Fact]
+        public async Task DeviceConnectedAgainAfterDisconnectFollowsTheReaderOnceMore()
+        {
+            var states = new ConcurrentQueue<NotificationArgs>();
+            var device = new Device(logger, ContextFactory.Instance, MonitorFactory.Instance) { HostName = Reader };
+            device.DeviceNotification += n => { if (n.NotificationType == NotificationType.NFCReaderStateChanged) states.Enqueue(n); };
+
+            device.Connect();
+            Assert.True(await Until(() => !states.IsEmpty, 5));
+            device.Disconnect();
+            states.Clear();
+
+            device.HostName = Reader;
+            device.Connect();
+            Assert.True(await Until(() => !states.IsEmpty, 5));
+            device.Disconnect();
         }
 
         [Fact]

@@ -122,8 +122,8 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         private int transmitCounter;
 
         /// <summary>
-        /// Lets only one SendCommand run its retry loop at a time. ReleaseCard and Disconnect only
-        /// try it with a zero wait, so they never block behind a send.
+        /// Lets only one SendCommand run its retry loop, or the reclaim probe its SELECT, at a time.
+        /// ReleaseCard and Disconnect only try it with a zero wait, so they never block behind a send.
         /// </summary>
         private readonly SemaphoreSlim sendGate = new(1, 1);
         /// <summary>
@@ -362,11 +362,17 @@ namespace DorlaDex.Common.TransferService.NFC.Models
 
         /// <summary>
         /// Clears the flag first, because EnsureCardSession and the wait loop refuse to proceed
-        /// while it is set.
+        /// while it is set. Disconnect drops the monitor, so a new one is made here for the reader.
         /// </summary>
         public void Connect()
         {
             disconnected = false;
+            if (monitor == null)
+            {
+                monitor = monitorFactory.Create(SCardScope.System);
+                monitor.StatusChanged += OnStatusChanged;
+                monitor.MonitorException += OnMonitorException;
+            }
             ConnectReaderCommand();
         }
 
@@ -563,6 +569,11 @@ namespace DorlaDex.Common.TransferService.NFC.Models
                 Logger.Info("Retrying " + (DeviceEndpointType)endpointType + " after " + outcome.Result + " in " + delayMs + "ms, attempt " + (attempt + 1) + " of " + MaxSendAttempts);
 
                 await Task.Delay(delayMs);
+
+                // A release during the backoff ends the retries, as it ends the card wait, so the
+                // next attempt does not reopen the session that SendCommand's finally must close.
+                if (cardReleaseRequested)
+                    return outcome;
             }
 
             return outcome;
@@ -766,11 +777,19 @@ namespace DorlaDex.Common.TransferService.NFC.Models
 
         private bool TrySelectAppletCore(DateTime deadlineUtc)
         {
-            // Uses the shared session without taking sendGate.
+            // Takes sendGate as a send does, so the shared session is never replaced under a
+            // running exchange.
+            if (!sendGate.Wait(ReclaimWaitMs))
+            {
+                Logger.Info("Reclaim probe on " + DeviceName + " found a send running - leaving the card to it");
+                return false;
+            }
+
             CardSession session = EnsureCardSession();
 
             if (session == null)
             {
+                sendGate.Release();
                 Logger.Debug("Reclaim probe skipped - no card session");
                 return false;
             }
@@ -822,6 +841,14 @@ namespace DorlaDex.Common.TransferService.NFC.Models
                         Logger.Debug("Reclaim probe EndTransaction " + e.Message);
                     }
                 }
+
+                // As in SendCommand, a release or disconnect that found the gate taken is done here.
+                if (disconnected || cardReleaseRequested)
+                {
+                    DisposeCardSession();
+                }
+
+                sendGate.Release();
             }
         }
         /// <summary>
@@ -1151,8 +1178,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
                         Logger.Debug("Monitor dispose " + e.Message);
                     }
 
-                    // With the monitor set to null, a later Connect opens the context but starts
-                    // no monitoring.
+                    // With the monitor set to null, a later Connect makes a new one.
                     monitor = null;
                 }
 
