@@ -5,13 +5,13 @@
 using System.Collections.Concurrent;
 using System.Text;
 using Card;
-using PCSC;
-using PCSC.Monitoring;
 using DorlaDex.Common.Loggers.SeriLog;
 using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.TransferService.NFC.Models;
 using DorlaDex.Common.TransferService.SerenityCompanion;
+using PCSC;
+using PCSC.Monitoring;
 using TransferService.Core.Models;
 using Xunit;
 using NfcTransferService = DorlaDex.Common.TransferService.NFC.TransferServiceImpl;

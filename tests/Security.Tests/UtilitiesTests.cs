@@ -94,7 +94,7 @@ namespace Security.Tests
             var logger = new Logger();
             logger.Configure();
             // A listener that never answers, so each request ends at the timeout.
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             listener.Start();
             string uri = $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/";
 
@@ -106,7 +106,6 @@ namespace Security.Tests
             var watch = System.Diagnostics.Stopwatch.StartNew();
             Assert.Null(await http.HttpGet(uri));
             Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 10);
-            listener.Stop();
         }
 
         [Fact]
