@@ -197,13 +197,13 @@ namespace SerenityCompanion.ViewModels
         {
             try
             {
-                bool serviceIsStopped = false;
+                bool serviceCanBeStopped = false;
                 bool serviceCanBeStarted = false;
                 string serviceStatusDescription = "Unknown";
 
                 var serviceStatus = ServiceHelper.GetServiceControllerStatus(Endpoints.SerenityCompanionServiceName);
-                // True when the service is Running; this value fills ServiceCanBeStopped below.
-                serviceIsStopped = serviceStatus == ServiceControllerStatus.Running;
+                // True only in the Running state.
+                serviceCanBeStopped = serviceStatus == ServiceControllerStatus.Running;
                 // True only in the Stopped state. Pending, paused and other states allow neither
                 // start nor stop.
                 serviceCanBeStarted = serviceStatus == ServiceControllerStatus.Stopped;
@@ -212,7 +212,7 @@ namespace SerenityCompanion.ViewModels
                 var serviceDetails = new ServiceStatus()
                 {
                     ServiceName = Endpoints.SerenityCompanionServiceName,
-                    ServiceCanBeStopped = serviceIsStopped,
+                    ServiceCanBeStopped = serviceCanBeStopped,
                     ServiceCanBeStarted = serviceCanBeStarted,
                     ServiceStatusDescription = serviceStatusDescription
                 };
@@ -900,8 +900,6 @@ namespace SerenityCompanion.ViewModels
         /// </summary>
         private void PacketNotification(PacketReceivedArgs e)
         {
-            var deviceAddress = e.DeviceAddress;
-
             var rawPayload = e.Payload?.ToList();
             var deviceEndpointType = e.DeviceEndpointType;
 
