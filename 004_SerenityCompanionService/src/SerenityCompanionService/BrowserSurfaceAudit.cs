@@ -91,8 +91,8 @@ public sealed class BrowserSurfaceAudit(RequestDelegate next, DorlaDex.Common.Ut
     {
         string path = context.Request.Path.Value ?? string.Empty;
 
-        const string base_ = "/Serenity/";
-        if (path.IndexOf(base_, StringComparison.OrdinalIgnoreCase) < 0)
+        const string serenitySegment = "/Serenity/";
+        if (path.IndexOf(serenitySegment, StringComparison.OrdinalIgnoreCase) < 0)
         {
             return;
         }

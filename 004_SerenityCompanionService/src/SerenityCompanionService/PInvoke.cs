@@ -30,12 +30,12 @@ namespace SerenityCompanionService
         /// </summary>
         public static uint GetIdleTime()
         {
-            LASTINPUTINFO lastInPut = new LASTINPUTINFO();
-            lastInPut.cbSize = (uint)Marshal.SizeOf(lastInPut);
-            GetLastInputInfo(ref lastInPut);
+            LASTINPUTINFO lastInputInfo = new LASTINPUTINFO();
+            lastInputInfo.cbSize = (uint)Marshal.SizeOf(lastInputInfo);
+            GetLastInputInfo(ref lastInputInfo);
             // Unsigned subtraction keeps the difference right when the tick counter wraps, for
             // example 5 - 4294967291 gives 10.
-            return ((uint)Environment.TickCount - lastInPut.dwTime);
+            return ((uint)Environment.TickCount - lastInputInfo.dwTime);
         }
 
         internal delegate int Win32HookProcHandler(int nCode, IntPtr wParam, IntPtr lParam);

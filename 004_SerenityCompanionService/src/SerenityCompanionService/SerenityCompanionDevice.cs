@@ -151,7 +151,7 @@ namespace SerenityCompanionService
 
         public int SentDiscoveryEndpoint { get; set; } = -1;
         public int AcknowledgedDiscoveryEndpoint { get; set; } = -1;
-        public int ClientDiscoveryEndpoint { get; set; } = -1;
+        public int ClientDiscoveryEndpoint { get; set; } = DiscoveryEndpointUnknown;
 
 
         public SerenityCompanionDevice(ILogger logger)
@@ -282,11 +282,9 @@ namespace SerenityCompanionService
                 SessionMute?.Invoke(SelectedDeviceAddress);
                 return;
             }
-            DateTime now = DateTime.Now ;
-            TimeSpan timeSpan = (now-lastActivityDate);
             // For example, last activity 40 seconds ago stops the checks, while 20 seconds ago
             // keeps them running.
-            if (timeSpan.TotalSeconds > 30)
+            if ((DateTime.Now - lastActivityDate).TotalSeconds > 30)
             {
                 activityCheckTimer.Stop();
             }

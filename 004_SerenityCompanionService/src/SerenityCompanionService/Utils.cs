@@ -40,7 +40,6 @@ public static partial class Utils
     {
         using var subKey = Registry.LocalMachine.OpenSubKey(ThumbprintRegPath);
         // Null when the key is missing or the value is not a string.
-        var thumbprint = subKey?.GetValue(ThumbprintRegName) as string;
-        return thumbprint;
+        return subKey?.GetValue(ThumbprintRegName) as string;
     }
 }
