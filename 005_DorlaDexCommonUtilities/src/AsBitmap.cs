@@ -57,7 +57,7 @@ namespace DorlaDex.Common.Utilities
         {
             get
             {
-                return (this.IsExtended ? 16 : 8);
+                return (this.IsExtended ? 16 : BYTELEN);
             }
         }
 
@@ -177,7 +177,7 @@ namespace DorlaDex.Common.Utilities
         {
             // A new map is primary only and all zero; Extended stays null until bit 1 or a bit
             // above 64 is set.
-            this.Primary = new byte[8];
+            this.Primary = new byte[BYTELEN];
             this.IsExtended = false;
             this.AutoExtend = autoExtend;
         }
@@ -191,21 +191,21 @@ namespace DorlaDex.Common.Utilities
         public int Load(byte[] buf, int offset)
         {
             // A buffer ending exactly at offset + 8 is accepted; only a shorter one throws.
-            if (buf.Length < offset + 8)
+            if (buf.Length < offset + BYTELEN)
                 throw new ArgumentOutOfRangeException("buf.Length", buf.Length, "must be greater than offset+8");
-            Buffer.BlockCopy(buf, offset, this.Primary, 0, 8);
+            Buffer.BlockCopy(buf, offset, this.Primary, 0, BYTELEN);
 
             // The loaded flag bit decides whether 8 more bytes are read, so a buffer with the flag
             // set must hold 16 bytes from offset.
             this.IsExtended = (this.Primary[0] & BITSET[BIT_BITMAP - 1]) != 0;
-            if (!this.IsExtended) return offset + 8;
+            if (!this.IsExtended) return offset + BYTELEN;
 
-            if (buf.Length < offset + 8 + 8)
+            if (buf.Length < offset + BYTELEN + BYTELEN)
                 throw new ArgumentOutOfRangeException("buf.Length", buf.Length, "must be greater than offset+16");
             // A fresh array receives a copy, so the instance does not share storage with the
             // caller's buffer.
-            this.Extended = new byte[8];
-            Buffer.BlockCopy(buf, offset + 8, this.Extended, 0, 8);
+            this.Extended = new byte[BYTELEN];
+            Buffer.BlockCopy(buf, offset + BYTELEN, this.Extended, 0, BYTELEN);
             return offset + 16;
         }
 
@@ -245,14 +245,14 @@ namespace DorlaDex.Common.Utilities
             // Folds the bit onto 0 to 63 so one index works for both halves. Example: bit 70 gives
             // 69 & 0x3f = 5, which is Extended[0] with mask 0x04, and bit 5 gives 4, which is
             // Primary[0] with mask 0x08.
-            byte MASK = (byte)((bit - 1) & 0x3f);
+            byte bitIndex = (byte)((bit - 1) & 0x3f);
             if (bit < MAXBIT)
-                return (this.Primary[MASK >> 3] & BITSET[MASK & 7]) != 0;
+                return (this.Primary[bitIndex >> 3] & BITSET[bitIndex & 7]) != 0;
             // Bits above 64 throw here instead of returning false, so callers must check
             // IsExtended first.
             if (!this.IsExtended)
                 throw new ArgumentOutOfRangeException("bit", bit, "must be between 1 and 65 - no extended bit map exists");
-            return (this.Extended[MASK >> 3] & BITSET[MASK & 7]) != 0;
+            return (this.Extended[bitIndex >> 3] & BITSET[bitIndex & 7]) != 0;
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace DorlaDex.Common.Utilities
                 if (!this.IsExtended)
                 {
                     this.Primary[0] |= BITSET[BIT_BITMAP - 1];
-                    this.Extended = new byte[8];
+                    this.Extended = new byte[BYTELEN];
                     this.IsExtended = true;
                 }
             }
@@ -300,7 +300,7 @@ namespace DorlaDex.Common.Utilities
             // gives 65 >> 3 = 8, wrapped to 0, and position 1, so Extended[0] gets 0x40.
             byte pToSet = (byte)((bit - 1) >> 3 & 0x7);     // the byte number to set
             byte bToSet = (byte)((bit - 1) & 0x7);          // the bit number to set
-            if (bit == 1)                                 // setting bit 1 means set the extended bit map bit
+            if (bit == BIT_BITMAP)                        // setting bit 1 means set the extended bit map bit
             {
                 this.Extend(true);                        // Extend the bitMap
                 return;
@@ -336,7 +336,7 @@ namespace DorlaDex.Common.Utilities
             byte pToSet = (byte)((bit - 1) >> 3 & 0x7);     // the byte number to clear
             byte bToSet = (byte)((bit - 1) & 0x7);          // the bit number to clear
             // Going through Extend(false) removes the whole extension, not just the flag bit.
-            if (bit == 1)                                 // clearing bit 1 means clear the extended bit map bit
+            if (bit == BIT_BITMAP)                        // clearing bit 1 means clear the extended bit map bit
             {
                 this.Extend(false);                       // Contract the bitMap
                 return;

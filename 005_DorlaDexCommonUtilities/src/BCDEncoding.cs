@@ -43,10 +43,10 @@ namespace DorlaDex.Common.Utilities
         public static byte[] FromInteger(int num)
         {
             string work = num.ToString();
-            int int_len = work.Length;
+            int digitCount = work.Length;
             // One byte holds two digits, rounding up, so an odd digit count gets a leading zero
             // nibble: 123 becomes {0x01, 0x23}.
-            byte[] buf = new byte[int_len / 2 + int_len % 2];
+            byte[] buf = new byte[digitCount / 2 + digitCount % 2];
             for (int i = buf.Length - 1; i >= 0; --i)
             {
                 buf[i] = (byte)(num % 10);

@@ -114,7 +114,7 @@ namespace DorlaDex.Common.Utilities
             Array.Copy(raw, final, rawLen);
             for (int i = rawLen; i < length; i++)
             {
-                final[i] = (int)' ';
+                final[i] = (byte)' ';
             }
             return final;
         }

@@ -16,14 +16,14 @@ namespace DorlaDex.Common.Utilities
             var localTimeZone = TimeZoneInfo.Local;
             // Takes whichever zone name is in effect now, then keeps the first letter of each
             // space-separated word, so Pacific Daylight Time becomes PDT.
-            var timeZoneNameAbbr = localTimeZone.IsDaylightSavingTime(now)
+            var timeZoneName = localTimeZone.IsDaylightSavingTime(now)
                 ? localTimeZone.DaylightName
                 : localTimeZone.StandardName;
 
-            var splittedTimeZone = timeZoneNameAbbr.Split(' ').ToList();
-            var abbreviatedDateTime = string.Join("", splittedTimeZone.Select(x => x.First()));
+            var timeZoneWords = timeZoneName.Split(' ').ToList();
+            var timeZoneAbbreviation = string.Join("", timeZoneWords.Select(x => x.First()));
             return $"{now.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern)} " +
-                   $"{now.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern)} {abbreviatedDateTime}";
+                   $"{now.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern)} {timeZoneAbbreviation}";
         }
     }
 }

@@ -65,10 +65,10 @@ namespace DorlaDex.Common.Utilities
 
                 // Shifting by 5 leaves room in byte 7 for the counter's top 5 bits, which are ORed
                 // in after; TerminalId bits above 19 are dropped by the masks.
-                var tmp_ksn = TerminalId << 5;
-                ksn[5] = (byte)((tmp_ksn & 0xff0000) >> 16);
-                ksn[6] = (byte)((tmp_ksn & 0xff00) >> 8);
-                ksn[7] = (byte)(tmp_ksn & 0xff);
+                var shiftedTerminalId = TerminalId << 5;
+                ksn[5] = (byte)((shiftedTerminalId & 0xff0000) >> 16);
+                ksn[6] = (byte)((shiftedTerminalId & 0xff00) >> 8);
+                ksn[7] = (byte)(shiftedTerminalId & 0xff);
                 ksn[7] |= (byte)((TransactionCounter & 0x1f_0000) >> 16);
                 ksn[8] = (byte)((TransactionCounter & 0xff00) >> 8);
                 ksn[9] = (byte)(TransactionCounter & 0xff);

@@ -54,11 +54,11 @@ namespace DorlaDex.Common.Utilities
         }
 
         /// <summary>
-        /// Checks that privatePQKey belongs to publicKey. It signs the public key bytes with the
+        /// Checks that privateKey belongs to publicKey. It signs the public key bytes with the
         /// private blob, then verifies that signature with a public blob built from publicKey
         /// alone. A mismatch, a wrong length or an import failure all return false.
         /// </summary>
-        public static bool SignVerifyIsEqual(int keyLength, byte[] publicKey, byte[] privatePQKey)
+        public static bool SignVerifyIsEqual(int keyLength, byte[] publicKey, byte[] privateKey)
         {
             bool isEqual = false;
             try
@@ -85,26 +85,26 @@ namespace DorlaDex.Common.Utilities
                 var amountOfBytes = new byte[] { (byte)(keyLength / 2), 0, 0, 0 };
 
                 // generate signature of public key using private key
-                var cngKeyBlobContent1 = new List<byte>();
+                var privateKeyBlob = new List<byte>();
                 // The private blob is header, length, X, Y and then D; the public blob further
                 // down stops after Y.
-                cngKeyBlobContent1.AddRange(privHeader);
-                cngKeyBlobContent1.AddRange(amountOfBytes);
-                cngKeyBlobContent1.AddRange(publicKey);
-                cngKeyBlobContent1.AddRange(privatePQKey);
+                privateKeyBlob.AddRange(privHeader);
+                privateKeyBlob.AddRange(amountOfBytes);
+                privateKeyBlob.AddRange(publicKey);
+                privateKeyBlob.AddRange(privateKey);
 
-                using (var ec = new ECDsaCng(CngKey.Import(cngKeyBlobContent1.ToArray(), CngKeyBlobFormat.EccPrivateBlob)))
+                using (var ec = new ECDsaCng(CngKey.Import(privateKeyBlob.ToArray(), CngKeyBlobFormat.EccPrivateBlob)))
                 {
                     ec.HashAlgorithm = hashAlgo;
                     signature = ec.SignData(publicKey);
                 }
 
                 // Verify signature (using public key)
-                var cngKeyBlobContent2 = new List<byte>();
-                cngKeyBlobContent2.AddRange(pubHeader);
-                cngKeyBlobContent2.AddRange(amountOfBytes);
-                cngKeyBlobContent2.AddRange(publicKey);
-                using (var ec = new ECDsaCng(CngKey.Import(cngKeyBlobContent2.ToArray(), CngKeyBlobFormat.EccPublicBlob)))
+                var publicKeyBlob = new List<byte>();
+                publicKeyBlob.AddRange(pubHeader);
+                publicKeyBlob.AddRange(amountOfBytes);
+                publicKeyBlob.AddRange(publicKey);
+                using (var ec = new ECDsaCng(CngKey.Import(publicKeyBlob.ToArray(), CngKeyBlobFormat.EccPublicBlob)))
                 {
                     ec.HashAlgorithm = hashAlgo;
                     isEqual = ec.VerifyData(publicKey, signature); // true or false
@@ -119,10 +119,10 @@ namespace DorlaDex.Common.Utilities
 
         /// <summary>
         /// data goes to SignHash as an already computed digest and is not hashed here. On success
-        /// signature1 receives the signature and true is returned; on any failure signature1 keeps
+        /// signature receives the signature and true is returned; on any failure signature keeps
         /// its previous value.
         /// </summary>
-        public static bool SignData(int keyLength, byte[] publicKey, byte[] privatePQKey, byte[] data, ref byte[] signature1)
+        public static bool SignData(int keyLength, byte[] publicKey, byte[] privateKey, byte[] data, ref byte[] signature)
         {
             bool signed = false;
             try
@@ -142,16 +142,16 @@ namespace DorlaDex.Common.Utilities
                 var amountOfBytes = new byte[] { (byte)(keyLength / 2), 0, 0, 0 };
 
                 // sign the hash using the private key
-                var cngKeyBlobContent1 = new List<byte>();
-                cngKeyBlobContent1.AddRange(privHeader);
-                cngKeyBlobContent1.AddRange(amountOfBytes);
-                cngKeyBlobContent1.AddRange(publicKey);
-                cngKeyBlobContent1.AddRange(privatePQKey);
+                var privateKeyBlob = new List<byte>();
+                privateKeyBlob.AddRange(privHeader);
+                privateKeyBlob.AddRange(amountOfBytes);
+                privateKeyBlob.AddRange(publicKey);
+                privateKeyBlob.AddRange(privateKey);
 
-                using (var ec = new ECDsaCng(CngKey.Import(cngKeyBlobContent1.ToArray(), CngKeyBlobFormat.EccPrivateBlob)))
+                using (var ec = new ECDsaCng(CngKey.Import(privateKeyBlob.ToArray(), CngKeyBlobFormat.EccPrivateBlob)))
                 {
                     ec.HashAlgorithm = hashAlgo;
-                    signature1 = ec.SignHash(data);
+                    signature = ec.SignHash(data);
                     signed = true;
                 }
             }
@@ -165,9 +165,9 @@ namespace DorlaDex.Common.Utilities
         /// Counterpart to SignData: data must be the same digest that was signed, and a bad
         /// signature, a wrong key or an import failure all give false.
         /// </summary>
-        public static bool VerifyHash(int keyLength, byte[] publicKey, byte[] data, byte[] signature1)
+        public static bool VerifyHash(int keyLength, byte[] publicKey, byte[] data, byte[] signature)
         {
-            bool isTrue = false;
+            bool isValid = false;
             try
             {
                 var hashAlgo = CngAlgorithm.Sha256;
@@ -185,21 +185,21 @@ namespace DorlaDex.Common.Utilities
                 var amountOfBytes = new byte[] { (byte)(keyLength / 2), 0, 0, 0 };
 
                 // Verify signature (using public key)
-                var cngKeyBlobContent2 = new List<byte>();
-                cngKeyBlobContent2.AddRange(pubHeader);
-                cngKeyBlobContent2.AddRange(amountOfBytes);
-                cngKeyBlobContent2.AddRange(publicKey);
-                using (var ec = new ECDsaCng(CngKey.Import(cngKeyBlobContent2.ToArray(), CngKeyBlobFormat.EccPublicBlob)))
+                var publicKeyBlob = new List<byte>();
+                publicKeyBlob.AddRange(pubHeader);
+                publicKeyBlob.AddRange(amountOfBytes);
+                publicKeyBlob.AddRange(publicKey);
+                using (var ec = new ECDsaCng(CngKey.Import(publicKeyBlob.ToArray(), CngKeyBlobFormat.EccPublicBlob)))
                 {
                     ec.HashAlgorithm = hashAlgo;
-                    isTrue = ec.VerifyHash(data, signature1);
+                    isValid = ec.VerifyHash(data, signature);
                 }
             }
             catch (Exception)
             {
             }
 
-            return isTrue;
+            return isValid;
         }
     }
 }

@@ -14,9 +14,9 @@ namespace DorlaDex.Common.Utilities
             if (string.IsNullOrEmpty(panWithLuhn))
                 throw new ArgumentNullException("panWithLuhn");
             // A one-character input leaves an empty body, whose computed digit is 0.
-            string cardDigitals = panWithLuhn.Substring(0, panWithLuhn.Length - 1);
+            string panWithoutLuhn = panWithLuhn.Substring(0, panWithLuhn.Length - 1);
             int luhnDigit = Convert.ToInt32(panWithLuhn.Substring(panWithLuhn.Length - 1), CultureInfo.InvariantCulture);
-            return (Luhn.Calculate(cardDigitals) == luhnDigit);
+            return (Luhn.Calculate(panWithoutLuhn) == luhnDigit);
         }
 
         public static int Calculate(string panWithoutLuhn)

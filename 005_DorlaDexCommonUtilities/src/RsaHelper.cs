@@ -38,19 +38,19 @@ namespace DorlaDex.Common.Utilities
             byte[] encryptedData = new byte[0];
             IntPtr ptr = IntPtr.Zero;
             char[] outChars = new char[src.Length];
-            byte[] outRussBytes = new byte[src.Length];
+            byte[] outBytes = new byte[src.Length];
 
             // Pinning keeps the garbage collector from moving the buffers and leaving unwiped
             // copies of the secret elsewhere in memory.
             GCHandle gCharsHandle = GCHandle.Alloc(outChars, GCHandleType.Pinned);
-            GCHandle gRussBytesHandle = GCHandle.Alloc(outRussBytes, GCHandleType.Pinned);
+            GCHandle gBytesHandle = GCHandle.Alloc(outBytes, GCHandleType.Pinned);
             try
             {
                 ptr = Marshal.SecureStringToBSTR(src);
                 // Copies Length UTF-16 characters out of the BSTR, that is, the secret without its
                 // terminator.
                 Marshal.Copy(ptr, outChars, 0, outChars.Length);
-                outRussBytes = Encoding.UTF8.GetBytes(outChars);
+                outBytes = Encoding.UTF8.GetBytes(outChars);
                 RSAEncryptionPadding encryptionPadding = RSAEncryptionPadding.OaepSHA1;
                 if (rsa.KeySize > 0)
                 {
@@ -62,7 +62,7 @@ namespace DorlaDex.Common.Utilities
                         encryptionPadding = RSAEncryptionPadding.OaepSHA256;
                     }
                 }
-                encryptedData = rsa.Encrypt(outRussBytes, encryptionPadding);
+                encryptedData = rsa.Encrypt(outBytes, encryptionPadding);
             }
             catch (Exception )
             {
@@ -74,8 +74,8 @@ namespace DorlaDex.Common.Utilities
                 // freed.
                 Array.Clear(outChars, 0, outChars.Length);
                 gCharsHandle.Free();
-                Array.Clear(outRussBytes, 0, outRussBytes.Length);
-                gRussBytesHandle.Free();
+                Array.Clear(outBytes, 0, outBytes.Length);
+                gBytesHandle.Free();
                 Marshal.ZeroFreeBSTR(ptr);
             }
 
@@ -121,9 +121,9 @@ namespace DorlaDex.Common.Utilities
                 InverseQ = MakeByteArray(RsaHelper.ModInverse(q, p), privateKeySize)
             };
 
-            BigInteger bigRussian = BigInteger.Parse("1976620216402300889624482718775150");
-            var encrypted_test = BigInteger.ModPow(BigInteger.ModPow(bigRussian, e, n), d, n);
-            var decrypted_test = bigRussian.Equals(encrypted_test);
+            BigInteger testValue = BigInteger.Parse("1976620216402300889624482718775150");
+            var roundTripped = BigInteger.ModPow(BigInteger.ModPow(testValue, e, n), d, n);
+            var roundTripMatches = testValue.Equals(roundTripped);
             return rp;
         }
 
