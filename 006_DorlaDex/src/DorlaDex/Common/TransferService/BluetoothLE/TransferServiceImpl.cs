@@ -15,7 +15,7 @@ using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Interfaces;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.Utilities;
-using TSHIF = TransferService.Core.Interfaces;
+using TransferServiceInterfaces = TransferService.Core.Interfaces;
 
 namespace DorlaDex.Common.TransferService.BluetoothLE
 {
@@ -32,7 +32,7 @@ namespace DorlaDex.Common.TransferService.BluetoothLE
         private bool showPairedDevices;
         private bool isActive;
 
-        public TransferServiceImpl(ILogger logger, TSHIF.IServiceConfig serviceConfig) : base(logger, serviceConfig)
+        public TransferServiceImpl(ILogger logger, TransferServiceInterfaces.IServiceConfig serviceConfig) : base(logger, serviceConfig)
         {
         }
 

@@ -20,7 +20,7 @@ using DorlaDex.Common.TransferService.Core.Interfaces;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.TransferService.NFC.Models;
 using DorlaDex.Common.Utilities;
-using TSHIF = TransferService.Core.Interfaces;
+using TransferServiceInterfaces = TransferService.Core.Interfaces;
 
 namespace DorlaDex.Common.TransferService.NFC
 {
@@ -48,17 +48,17 @@ namespace DorlaDex.Common.TransferService.NFC
         /// Set once a monitor object exists and its handlers are attached, even if it has not been
         /// started yet.
         /// </summary>
-        bool DeviceMonitiorInit = false;
+        bool DeviceMonitorInit = false;
         /// <summary>
         /// Set once Start has succeeded. EnsureDeviceMonitorRunning returns at once while this is
         /// true, and NoteDeviceMonitorFailure clears it.
         /// </summary>
-        bool DeviceMonitiorStarted = false;
+        bool DeviceMonitorStarted = false;
         /// <summary>
         /// Only OnInitialized sets this. EnsureDeviceMonitorRunning waits briefly for it after a
         /// start.
         /// </summary>
-        bool DeviceMonitiorInitialised = false;
+        bool DeviceMonitorInitialised = false;
         /// <summary>
         /// True when the filtered reader list from the monitor is not empty. GetAdapterStatus
         /// reports it.
@@ -154,7 +154,7 @@ namespace DorlaDex.Common.TransferService.NFC
         /// The monitor is created and wired here but not started. Starting happens later in
         /// EnsureDeviceMonitorRunning, when StartScanning or GetAdapterStatus is called.
         /// </summary>
-        public TransferServiceImpl(ILogger logger, TSHIF.IServiceConfig serviceConfig) : base(logger, serviceConfig)
+        public TransferServiceImpl(ILogger logger, TransferServiceInterfaces.IServiceConfig serviceConfig) : base(logger, serviceConfig)
         {
             contextFactory = ContextFactory.Instance;
             monitorFactory = MonitorFactory.Instance;
@@ -209,11 +209,11 @@ namespace DorlaDex.Common.TransferService.NFC
                 deviceMonitor.StatusChanged += OnStatusChanged;
                 deviceMonitor.MonitorException += OnMonitorException;
 
-                DeviceMonitiorInit = true;
+                DeviceMonitorInit = true;
 
                 // Cleared so that the wait in EnsureDeviceMonitorRunning only ends on the new
                 // monitor's own Initialized event.
-                DeviceMonitiorInitialised = false;
+                DeviceMonitorInitialised = false;
             }
         }
 
@@ -256,9 +256,9 @@ namespace DorlaDex.Common.TransferService.NFC
                 }
 
                 deviceMonitor = null;
-                DeviceMonitiorInit = false;
-                DeviceMonitiorStarted = false;
-                DeviceMonitiorInitialised = false;
+                DeviceMonitorInit = false;
+                DeviceMonitorStarted = false;
+                DeviceMonitorInitialised = false;
             }
         }
 
@@ -278,7 +278,7 @@ namespace DorlaDex.Common.TransferService.NFC
             return new DeviceInfo
             {
                 Id = device?.DeviceId,
-                Address = (ulong)(device?.DeviceAddress ?? 0),
+                Address = device?.DeviceAddress ?? 0,
                 Name = device?.DeviceName,
                 CommsType = GetCommsType(),
                 IsConnected = device?.IsConnected() ?? false
@@ -361,12 +361,12 @@ namespace DorlaDex.Common.TransferService.NFC
         /// <summary>
         /// The caller's address is echoed back rather than the device's own address.
         /// </summary>
-        public override async Task<DeviceInfo?> GetConnectedDeviceInfo(ulong bluetoothAddress)
+        public override async Task<DeviceInfo?> GetConnectedDeviceInfo(ulong deviceAddress)
         {
             return new DeviceInfo
             {
                 Name = selectedDevice?.DeviceName,
-                Address = bluetoothAddress,
+                Address = deviceAddress,
                 CommsType = GetCommsType()
             };
         }
@@ -484,7 +484,6 @@ namespace DorlaDex.Common.TransferService.NFC
 
         public override async Task SendStatus(ulong deviceAddress, byte[] buffer)
         {
-            var device = selectedDevice;
         }
 
         /// <summary>
@@ -514,7 +513,7 @@ namespace DorlaDex.Common.TransferService.NFC
         public override async Task<bool> StartScanning(bool clear = false)
         {
             await EnsureDeviceMonitorRunning();
-            return DeviceMonitiorStarted;
+            return DeviceMonitorStarted;
         }
 
         public override async Task StopScanning()
@@ -535,7 +534,7 @@ namespace DorlaDex.Common.TransferService.NFC
         /// </summary>
         async Task EnsureDeviceMonitorRunning()
         {
-            if (DeviceMonitiorStarted)
+            if (DeviceMonitorStarted)
             {
                 return;
             }
@@ -561,20 +560,20 @@ namespace DorlaDex.Common.TransferService.NFC
                 {
                     // Checked again under the lock, because another caller may have started the
                     // monitor after the unlocked check above.
-                    if (DeviceMonitiorStarted)
+                    if (DeviceMonitorStarted)
                     {
                         return;
                     }
 
                     // A monitor lost to a failure or to going inactive has to be recreated, since
                     // NoteDeviceMonitorFailure and StopDeviceMonitor clear the Init flag.
-                    if (!DeviceMonitiorInit || deviceMonitor is null)
+                    if (!DeviceMonitorInit || deviceMonitor is null)
                     {
                         InitDeviceMonitor();
                     }
 
                     deviceMonitor!.Start();
-                    DeviceMonitiorStarted = true;
+                    DeviceMonitorStarted = true;
                 }
             }
             catch (Exception ex)
@@ -587,7 +586,7 @@ namespace DorlaDex.Common.TransferService.NFC
             // Waits at most 10 × 50 ms, about 500 ms, for OnInitialized. That gives
             // GetAdapterStatus a chance to return the first ReaderAttached value rather than a
             // stale one.
-            for (int i = 0; i < 10 && !DeviceMonitiorInitialised; i++)
+            for (int i = 0; i < 10 && !DeviceMonitorInitialised; i++)
             {
                 await Task.Delay(50);
             }
@@ -597,9 +596,9 @@ namespace DorlaDex.Common.TransferService.NFC
         // up to DeviceMonitorRetryMax.
         void NoteDeviceMonitorFailure()
         {
-            DeviceMonitiorStarted = false;
-            DeviceMonitiorInitialised = false;
-            DeviceMonitiorInit = false;
+            DeviceMonitorStarted = false;
+            DeviceMonitorInitialised = false;
+            DeviceMonitorInit = false;
 
             // Doubles the interval and caps it at the maximum. From the 2 s starting value,
             // failures in a row wait 4, 8, 16, 32 and then 60 s for every later failure, because
@@ -753,7 +752,7 @@ namespace DorlaDex.Common.TransferService.NFC
             Logger.Info("Started Device Monitor");
 
             ReaderServiceRunning = true;
-            DeviceMonitiorInitialised = true;
+            DeviceMonitorInitialised = true;
 
             // A successful start puts the next failure back at the shortest interval.
             deviceMonitorRetryInterval = DeviceMonitorRetryMin;
@@ -863,28 +862,28 @@ namespace DorlaDex.Common.TransferService.NFC
                         // Keeps names containing CL as a whole token. For example, from "R CL 0",
                         // "R SAM CL 1" and "R Contact 2", this keeps the first two. "RCL" or "CLR"
                         // would not match, while "CL1" would.
-                        var dual = allReaders
+                        var contactlessSlots = allReaders
                             .Where(x => ContactlessSlot.IsMatch(x))
                             .ToList();
 
                         // In the example, two CL slots remain, so the non-SAM filter leaves "R CL
                         // 0" alone. If every CL slot were also SAM, all of them would be kept.
-                        if (dual.Count() > 1)
+                        if (contactlessSlots.Count() > 1)
                         {
-                            var contact = dual
+                            var nonSamSlots = contactlessSlots
                                 .Where(x => !SecureAccessModuleSlot.IsMatch(x))
                                 .ToList();
 
-                            if (contact.Count() > 0)
+                            if (nonSamSlots.Count() > 0)
                             {
-                                dual = contact;
+                                contactlessSlots = nonSamSlots;
                             }
                         }
 
                         // If no name contains CL, the filtered list is offered unchanged.
-                        if (dual.Count() > 0)
+                        if (contactlessSlots.Count() > 0)
                         {
-                            allReaders = dual;
+                            allReaders = contactlessSlots;
                         }
                     }
 
@@ -1265,18 +1264,17 @@ namespace DorlaDex.Common.TransferService.NFC
             try
             {
                 // The exchange stores the new state and returns the old one in one step, so two
-                // notifications racing each other each see a distinct previous state. This local
-                // shadows the property of the same name.
-                NFCReaderStateType previousNFCReaderStateType = (NFCReaderStateType)Interlocked.Exchange(ref this.previousNFCReaderState, (int)nfcReaderStateType);
+                // notifications racing each other each see a distinct previous state.
+                NFCReaderStateType previousState = (NFCReaderStateType)Interlocked.Exchange(ref this.previousNFCReaderState, (int)nfcReaderStateType);
 
                 // cards used to open transaction
                 if (NFCReaderState.CardUsable(nfcReaderStateType))
                 {
                     // Card has been allocated to us and it is ready for use
                     // Need to allow at least 250ms for this
-                    if (!NFCReaderState.CardUsable(previousNFCReaderStateType))
+                    if (!NFCReaderState.CardUsable(previousState))
                     {
-                        Logger.Info($"Reader State previous {previousNFCReaderStateType} new {nfcReaderStateType}");
+                        Logger.Info($"Reader State previous {previousState} new {nfcReaderStateType}");
 
                         // The reader can report the card again after the FIDO2
                         // presence window has opened and before the user has
@@ -1300,9 +1298,9 @@ namespace DorlaDex.Common.TransferService.NFC
                 {
                     // Logged only on a real change. The stop and cancel below run on every away
                     // state, repeated ones included.
-                    if (previousNFCReaderStateType != nfcReaderStateType)
+                    if (previousState != nfcReaderStateType)
                     {
-                        Logger.Info($"Reader State previous {previousNFCReaderStateType} new {nfcReaderStateType}");
+                        Logger.Info($"Reader State previous {previousState} new {nfcReaderStateType}");
                     }
 
                     // Stopping the transaction and cancelling the token ends DoWorkAsync at its
@@ -1349,11 +1347,11 @@ namespace DorlaDex.Common.TransferService.NFC
                         }
                     }
                 }
-                else if (previousNFCReaderStateType != nfcReaderStateType)
+                else if (previousState != nfcReaderStateType)
                 {
                     // A state that is neither usable nor away, such as a card still coming up,
                     // only gets a log line. The next notification decides what happens.
-                    Logger.Info($"Reader State previous {previousNFCReaderStateType} new {nfcReaderStateType} - waiting for the reader to bring the card up");
+                    Logger.Info($"Reader State previous {previousState} new {nfcReaderStateType} - waiting for the reader to bring the card up");
                 }
             }
             catch (Exception ex)

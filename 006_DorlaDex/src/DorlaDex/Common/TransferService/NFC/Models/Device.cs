@@ -19,6 +19,7 @@ using DorlaDex.Common.TransferService.Core.Enum;
 using DorlaDex.Common.TransferService.Core.Factories;
 using DorlaDex.Common.TransferService.Core.Models;
 using DorlaDex.Common.Utilities;
+using TransferService.NFC.Enum;
 
 namespace DorlaDex.Common.TransferService.NFC.Models
 {
@@ -184,7 +185,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         /// The monitor is created and its handlers attached here. It starts watching only once
         /// ConnectReaderCommand has a valid context and a reader name.
         /// </summary>
-        public Device(ILogger Logger, IContextFactory ctxFactory, IMonitorFactory monFactory) : base(Logger)
+        public Device(ILogger logger, IContextFactory ctxFactory, IMonitorFactory monFactory) : base(logger)
         {
             contextFactory = ctxFactory;
             monitorFactory = monFactory;
@@ -328,7 +329,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
             // Stored as an int so the volatile field can hold -1 for "no state reported yet".
             lastReaderState = (int)readerState;
 
-            if (((int)readerState & 0x20) != 0x20)
+            if ((readerState & NFCReaderStateType.Present) != NFCReaderStateType.Present)
             {
                 //  Reset, so an Authenticator removed and returned on the very
                 //  same reader is selected afresh.
@@ -387,9 +388,9 @@ namespace DorlaDex.Common.TransferService.NFC.Models
 
             try
             {
-                packetData = new byte[buffer.Length - 7];
+                packetData = new byte[buffer.Length - PacketFactory.FrameHeaderLength];
 
-                System.Buffer.BlockCopy(buffer, 7, packetData, 0, packetData.Length);
+                System.Buffer.BlockCopy(buffer, PacketFactory.FrameHeaderLength, packetData, 0, packetData.Length);
             }
             catch (Exception e)
             {
@@ -436,7 +437,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
                 return;
             }
 
-            byte iNS = 0x10;
+            byte ins = 0x10;
             byte p1 = 0x00;
             byte p2 = 0x00;
             byte[] packetData = new byte[0];
@@ -445,23 +446,23 @@ namespace DorlaDex.Common.TransferService.NFC.Models
 
             if (isPoll)
             {
-                iNS = 0x14;
+                ins = 0x14;
 
                 // Example: web service available and awaiting a gesture, but not started, gives P1
                 // = 0x01 | 0x04 = 0x05.
                 if (WebServiceAvailable)
-                    p1 |= (1 << 0); // Webservice Available
+                    p1 |= (byte)NFCParams.DorlaDexOnline; // Webservice Available
 
                 if (FIDO2TransactionStarted)
-                    p1 |= (1 << 1); // FIDO2 Started
+                    p1 |= (byte)NFCParams.FIDO2Transaction; // FIDO2 Started
 
                 if (FIDO2AwaitingUserGesture)
-                    p1 |= (1 << 2); // FIDO2 is waiting for User to tap
+                    p1 |= (byte)NFCParams.FIDO2AwaitingTap; // FIDO2 is waiting for User to tap
             }
             else
             {
                 // This guard keeps TrimControlFrameHeader from computing a negative length.
-                if (buffer.Length < 7)
+                if (buffer.Length < PacketFactory.FrameHeaderLength)
                 {
                     Logger.Error("SendCommand buffer of " + buffer.Length + " bytes is too short to hold a control frame header");
                     return;
@@ -482,7 +483,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
             await sendGate.WaitAsync();
             try
             {
-                ExchangeOutcome outcome = await SendWithRetries(iNS, p1, p2, packetData, isPoll, endpointType);
+                ExchangeOutcome outcome = await SendWithRetries(ins, p1, p2, packetData, isPoll, endpointType);
 
                 if (outcome.Result != ExchangeResult.Success)
                 {
@@ -523,7 +524,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         /// returning at once on success. A fault or timeout marks the session stale so the next
         /// attempt reconnects. Polls get a single attempt; data sends get up to three.
         /// </summary>
-        private async Task<ExchangeOutcome> SendWithRetries(byte iNS, byte p1, byte p2, byte[] packetData, bool isPoll, byte endpointType)
+        private async Task<ExchangeOutcome> SendWithRetries(byte ins, byte p1, byte p2, byte[] packetData, bool isPoll, byte endpointType)
         {
             ExchangeOutcome outcome = new ExchangeOutcome() { Result = ExchangeResult.Faulted };
 
@@ -534,8 +535,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
                 {
                     // A missing card ends the loop with no further attempts, and the caller
                     // reports it as data not sent.
-                    outcome = new ExchangeOutcome() { Result = ExchangeResult.Faulted };
-                    return outcome;
+                    return new ExchangeOutcome() { Result = ExchangeResult.Faulted };
                 }
 
                 CardSession session = EnsureCardSession();
@@ -546,7 +546,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
                 }
                 else
                 {
-                    outcome = await RunExchange(session, iNS, p1, p2, packetData);
+                    outcome = await RunExchange(session, ins, p1, p2, packetData);
                 }
 
                 if (outcome.Result == ExchangeResult.Success)
@@ -633,9 +633,9 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         /// On timeout it returns TimedOut without waiting, and the stalled exchange keeps running
         /// in the background.
         /// </summary>
-        private async Task<ExchangeOutcome> RunExchange(CardSession session, byte iNS, byte p1, byte p2, byte[] packetData)
+        private async Task<ExchangeOutcome> RunExchange(CardSession session, byte ins, byte p1, byte p2, byte[] packetData)
         {
-            Task<ExchangeOutcome> exchange = Task.Run(() => Exchange(session, iNS, p1, p2, packetData));
+            Task<ExchangeOutcome> exchange = Task.Run(() => Exchange(session, ins, p1, p2, packetData));
             Task deadline = Task.Delay(TransmitTimeoutMs);
 
             if (await Task.WhenAny(exchange, deadline) != exchange)
@@ -663,7 +663,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         /// SendData's status word, and Faulted when the transaction cannot start or anything
         /// throws.
         /// </summary>
-        private ExchangeOutcome Exchange(CardSession session, byte iNS, byte p1, byte p2, byte[] packetData)
+        private ExchangeOutcome Exchange(CardSession session, byte ins, byte p1, byte p2, byte[] packetData)
         {
             bool transactionOpen = false;
 
@@ -693,7 +693,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
 
                 if (TransactionStarted)
                 {
-                    success = SendData(session.IsoReader, iNS, p1, p2, packetData);
+                    success = SendData(session.IsoReader, ins, p1, p2, packetData);
                 }
 
                 // A single send, or the first send after StopTransaction, resets the transaction
@@ -943,14 +943,14 @@ namespace DorlaDex.Common.TransferService.NFC.Models
         /// inside an unfinished transaction, clears TransactionStarted so the next exchange selects
         /// again.
         /// </summary>
-        private bool SendData(IIsoReader isoReader, byte INS, byte p1, byte p2, byte[] buffer)
+        private bool SendData(IIsoReader isoReader, byte ins, byte p1, byte p2, byte[] buffer)
         {
             int cnt = Interlocked.Increment(ref transmitCounter);
 
             CommandApdu apdu = new CommandApdu(buffer.Length == 0 ? IsoCase.Case2Extended : IsoCase.Case4Extended, isoReader.ActiveProtocol);
 
             apdu.CLA = 0x80;
-            apdu.INS = INS;
+            apdu.INS = ins;
             apdu.P1 = p1;
             apdu.P2 = p2;
             apdu.Le = 0;
@@ -995,7 +995,7 @@ namespace DorlaDex.Common.TransferService.NFC.Models
             byte[] data = new byte[0];
             // Endpoint 0 means no response data. Otherwise the first response byte names the
             // endpoint, and the whole response, that byte included, is passed on as Data.
-            DeviceEndpointType endpointType = (DeviceEndpointType)0x00;
+            DeviceEndpointType endpointType = DeviceEndpointType.Unknown;
 
             if (response.HasData)
             {
