@@ -1,7 +1,7 @@
 /*
  * Stand-in for the PC/SC wrapper library the NFC transport uses (PCSC, PCSC.Iso7816,
  * PCSC.Monitoring, PCSC.Exceptions), written from its callers, the NFC TransferServiceImpl and
- * Device in 006, and the PC/SC C API. Only the members those callers use; the work is done by the
+ * Device in DorlaDex, and the PC/SC C API. Only the members those callers use; the work is done by the
  * platform's PC/SC through Native. The two monitors wait on SCardGetStatusChange in a background
  * task of their own and raise their events from it.
  */
